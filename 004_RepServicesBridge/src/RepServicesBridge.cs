@@ -80,7 +80,7 @@ namespace RepServicesBridge
 			//Eliminamos las claves que habiamos creado anteriormente y cerramos 
 			rk.DeleteSubKey(@"Control", false); 
 			RegistryKey inprocServer32 = rk.OpenSubKey("InprocServer32",true); 
-			rk.DeleteSubKey(@"CodeBase", false); 
+			inprocServer32.DeleteValue(@"CodeBase", false); inprocServer32.Close(); 
 			rk.Close(); 
 		}
 		
