@@ -111,7 +111,7 @@ namespace SOLVIZA
 
                     foreach (string sFile in aryFiles)
                     {
-                        string sTemplateName = sFile.Substring(sFile.LastIndexOf("\\") + 1);
+                        string sTemplateName = sFile.Substring(sFile.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
                         if (sTemplateName.EndsWith(".GM", StringComparison.CurrentCultureIgnoreCase) || sTemplateName.EndsWith(".GMFIREBIRD", StringComparison.CurrentCultureIgnoreCase) || sTemplateName.EndsWith(".GMMSSQL", StringComparison.CurrentCultureIgnoreCase))
                         {
