@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Security;
 using System.Xml;
-using oDocLibrary;
 
 namespace RallaZa
 {
@@ -248,7 +247,7 @@ namespace RallaZa
                 // Runs even when menu removal throws, so GoldMine shutdown always happens on
                 // disconnect.
                 GoldMineUISystem.GMSys_GoldMineShutDown();
-                Marshal.FinalReleaseComObject(this);
+                if (Marshal.IsComObject(this)) Marshal.FinalReleaseComObject(this);
             }
         }
 

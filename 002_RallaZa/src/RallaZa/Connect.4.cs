@@ -16,7 +16,6 @@ namespace RallaZa
     /// <seealso class='IDTExtensibility2' />
     public partial class Connect : Object, Extensibility.IDTExtensibility2, IRibbonExtensibility
     {
-        private object missing;
 
         private bool isDbaseXpression(string sField)
         {

@@ -6,7 +6,6 @@ using System.Collections.Specialized;
 using Extensibility;
 using Microsoft.Win32;
 using System.IO;
-using OfficeHelper;
 
 namespace RallaZa
 {

@@ -106,14 +106,14 @@ namespace RallaZa
                         // link does not stop the rest of the fields.
                         try
                         {
-                            InvokeMethod(field, "Update");
+                            InvokeMethod(field, "Update", null);
                         }
                         catch { }
                     }
                 }
 
                 InvokeAppSetProperty("ScreenUpdating", true);
-                InvokeAppMethod("ScreenRefresh");
+                InvokeAppMethod("ScreenRefresh", null);
 
             }
             catch (Exception ex)
@@ -561,7 +561,7 @@ namespace RallaZa
                     GoldMineUISystem.CloseForm(sFormNo);
                     InvokeSetProperty(oView, "ShowFieldCodes", false);
                     InvokeAppSetProperty("ScreenUpdating", true);
-                    InvokeAppMethod("ScreenRefresh");
+                    InvokeAppMethod("ScreenRefresh", null);
                     InvokeStatusBarText(string.Empty);
                 }
             }
@@ -712,7 +712,7 @@ namespace RallaZa
                         }
 
                         //Set the current folder
-                        InvokeAppMethod("ChangeFileOpenDirectory", sFilePath);
+                        InvokeAppMethod("ChangeFileOpenDirectory", new object[] { sFilePath });
 
                         sFileFullPath = sFilePath + sFileName;
 
@@ -727,7 +727,7 @@ namespace RallaZa
                             if (Convert.ToInt32(oRes) == -1)
                             {
                                 bCancelled = false;
-                                InvokeMethod(oDialog, "Execute");
+                                InvokeMethod(oDialog, "Execute", null);
                             }
                             else
                             {
@@ -753,7 +753,7 @@ namespace RallaZa
                                 {
                                     //After save, set document's summary properties
                                     object oProperties = InvokeItem(oOb, Convert.ToInt32(Word.WdWordDialog.wdDialogFileSummaryInfo));
-                                    InvokeMethod(oProperties, "Show", Missing.Value);
+                                    InvokeMethod(oProperties, "Show", new object[] { Missing.Value });
                                 }
                                 VarDel(ActiveDocument, "GotOptions");
                                 string sSaveLink = VarRead(ActiveDocument, "SaveLink");

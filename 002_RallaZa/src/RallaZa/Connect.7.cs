@@ -762,14 +762,14 @@ namespace RallaZa
                         // A trailing paragraph is added at the end of the document and bookmarked
                         // as gmInfo1. The account number field is inserted as a hidden merge field
                         // there.
-                        InvokeMethod(vSelection, "EndKey", wdStory, missing);
+                        InvokeMethod(vSelection, "EndKey", new object[] { wdStory, missing });
                         InvokeMethod(vSelection, "InsertParagraphAfter", null);
-                        InvokeMethod(vSelection, "EndKey", wdStory, missing);
+                        InvokeMethod(vSelection, "EndKey", new object[] { wdStory, missing });
 
                         object vRange = InvokeRange(vSelection);
 
                         object vBookMarks = InvokeBookMarks(ActiveDocument);
-                        InvokeAdd(vBookMarks, "gmInfo1", vRange);
+                        InvokeAdd(vBookMarks, new object[] { "gmInfo1", vRange });
                         InvokeSetProperty(vBookMarks, "DefaultSorting", System.Convert.ToInt32(Word.WdBookmarkSortBy.wdSortByName));
                         InvokeSetProperty(vBookMarks, "ShowHidden", false);
 
@@ -778,7 +778,7 @@ namespace RallaZa
                         object vPreserve = false;
 
                         object vFields = InvokeFields(ActiveDocument);
-                        InvokeAdd(vFields, vRange, vType, vText, vPreserve);
+                        InvokeAdd(vFields, new object[] { vRange, vType, vText, vPreserve });
 
                         object vFont = InvokeGetProperty(vSelection, "Font");
                         InvokeSetProperty(vFont, "Hidden", 1);
@@ -786,45 +786,45 @@ namespace RallaZa
                         // The delimiter is typed before the optional fax, contact and company
                         // fields and after each one, so the hidden trailer can be split field by
                         // field.
-                        InvokeMethod(vSelection, "TypeText", GoldMineUISystem.Delimeter);
+                        InvokeMethod(vSelection, "TypeText", new object[] { GoldMineUISystem.Delimeter });
 
                         object vMailMerge = InvokeGetProperty(ActiveDocument, "MailMerge");
                         object Fields = InvokeFields(vMailMerge);
 
                         vRange = InvokeRange(vSelection);
-                        InvokeMethod(vSelection, "TypeText", GoldMineUISystem.Delimeter);
+                        InvokeMethod(vSelection, "TypeText", new object[] { GoldMineUISystem.Delimeter });
 
                         if (!string.IsNullOrEmpty(sFaxNoFieldName))
                         {
-                            InvokeAdd(Fields, vRange, sFaxNoFieldName);
-                            InvokeMethod(vSelection, "TypeText", GoldMineUISystem.Delimeter);
+                            InvokeAdd(Fields, new object[] { vRange, sFaxNoFieldName });
+                            InvokeMethod(vSelection, "TypeText", new object[] { GoldMineUISystem.Delimeter });
                             vRange = InvokeRange(vSelection);
                         }
 
                         if (!string.IsNullOrEmpty(sContactFirstNameFieldName))
                         {
-                            InvokeAdd(Fields, vRange, sContactFirstNameFieldName);
-                            InvokeMethod(vSelection, "TypeText", GoldMineUISystem.Delimeter);
+                            InvokeAdd(Fields, new object[] { vRange, sContactFirstNameFieldName });
+                            InvokeMethod(vSelection, "TypeText", new object[] { GoldMineUISystem.Delimeter });
                             vRange = InvokeRange(vSelection);
                         }
 
                         if (!string.IsNullOrEmpty(sCompanyFieldName))
                         {
-                            InvokeAdd(Fields, vRange, sCompanyFieldName);
-                            InvokeMethod(vSelection, "TypeText", GoldMineUISystem.Delimeter);
+                            InvokeAdd(Fields, new object[] { vRange, sCompanyFieldName });
+                            InvokeMethod(vSelection, "TypeText", new object[] { GoldMineUISystem.Delimeter });
                             vRange = InvokeRange(vSelection);
                         }
 
                         Word.WdGoToItem vGoToType = Word.WdGoToItem.wdGoToBookmark;
                         // The bookmark is reset to run from its start to the end of the document,
                         // so the whole trailer is covered and hidden.
-                        InvokeMethod(vSelection, "Goto", vGoToType, missing, missing, "gmInfo1");
+                        InvokeMethod(vSelection, "Goto", new object[] { vGoToType, missing, missing, "gmInfo1" });
 
                         Word.WdMovementType vMovement = Word.WdMovementType.wdExtend;
-                        InvokeMethod(vSelection, "EndKey", wdStory, vMovement);
+                        InvokeMethod(vSelection, "EndKey", new object[] { wdStory, vMovement });
 
                         vRange = InvokeRange(vSelection);
-                        InvokeAdd(vBookMarks, "gmInfo1", vRange);
+                        InvokeAdd(vBookMarks, new object[] { "gmInfo1", vRange });
 
                         object vGMBookMark = InvokeItem(vBookMarks, "gmInfo1");
                         object vRange2 = InvokeRange(vGMBookMark);

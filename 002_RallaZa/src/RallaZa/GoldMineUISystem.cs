@@ -9,7 +9,6 @@ using System.IO;
 using System.Threading;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using GoldMineResources;
 
 namespace RallaZa
 {
@@ -1833,7 +1832,7 @@ namespace RallaZa
                {
                   if (bWeCreatedIt)
                   {
-                     Marshal.FinalReleaseComObject(GM);
+                     if (Marshal.IsComObject(GM)) Marshal.FinalReleaseComObject(GM);
                      GM = null;
                   }
                }

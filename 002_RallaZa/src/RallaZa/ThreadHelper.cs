@@ -1,6 +1,5 @@
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Interop.Word;
-using NDde.Client;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -253,7 +253,7 @@ namespace RallaZa
             // The response replaces the request document. The same COM object is released right
             // after this single call.
             xmlDoc.LoadXml(gmData.ExecuteCommand(xmlDoc.OuterXml));
-            Marshal.FinalReleaseComObject(gmData);
+            if (Marshal.IsComObject(gmData)) Marshal.FinalReleaseComObject(gmData);
             gmData = null;
 
             // Field entries are read from the second child of the response root. Entries without a
