@@ -135,7 +135,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public void SaveCopyAs(object Filename) { Write(System.IO.Path.GetFullPath(Convert.ToString(Filename))); }
 
-        // File format: one line per item, tab separated: P custom property, B built-in property, N name, C cell.
+        // File format: one line per item, tab separated: P custom property, B built-in property, N name,
+        // C cell (formula, number format, last computed value: "n" number or "s" text; kept until the next calculation).
         private void Write(string file)
         {
             StringBuilder sb = new StringBuilder("EXCEL STAND-IN WORKBOOK\n");
@@ -143,7 +144,8 @@ namespace Microsoft.Office.Interop.Excel
             foreach (DocumentProperty p in builtin.List) sb.Append("B\t").Append(p.Name).Append('\t').Append(Plain.Esc(Convert.ToString(p.Value, CultureInfo.InvariantCulture))).Append('\n');
             foreach (Name n in Names.List) sb.Append("N\t").Append(n.Name).Append('\t').Append(n.RefersTo).Append('\n');
             foreach (KeyValuePair<long, Cell> kv in cells)
-                sb.Append("C\t").Append(Range.Address(kv.Key)).Append('\t').Append(Plain.Esc(kv.Value.Formula)).Append('\t').Append(kv.Value.NumberFormat).Append('\n');
+                sb.Append("C\t").Append(Range.Address(kv.Key)).Append('\t').Append(Plain.Esc(kv.Value.Formula)).Append('\t').Append(kv.Value.NumberFormat).Append('\t')
+                    .Append(kv.Value.Value is double ? "n" + ((double)kv.Value.Value).ToString("R", CultureInfo.InvariantCulture) : "s" + Plain.Esc(Convert.ToString(kv.Value.Value))).Append('\n');
             File.WriteAllText(file, sb.ToString());
         }
 
@@ -161,7 +163,9 @@ namespace Microsoft.Office.Interop.Excel
                 else if (f[0] == "C")
                 {
                     long pos = Range.Parse(f[1])[0];
-                    Range.SetFormula(GetCell(pos, true), Plain.Unesc(f[2]));
+                    Cell c = GetCell(pos, true);
+                    if (f.Length > 4 && f[2].StartsWith("=")) { c.Formula = Plain.Unesc(f[2]); c.Value = f[4].StartsWith("n") ? (object)double.Parse(f[4].Substring(1), CultureInfo.InvariantCulture) : Plain.Unesc(f[4].Substring(1)); }
+                    else Range.SetFormula(c, Plain.Unesc(f[2]));
                     if (f.Length > 3) cells[pos].NumberFormat = f[3];
                 }
             }

@@ -129,6 +129,7 @@ namespace Microsoft.Office.Interop.Word
         public readonly string Name;
         public readonly List<Item> Items = new List<Item> { new Item { Ch = '\r' } };
         public readonly List<Span> Anchors = new List<Span>();
+        public readonly List<WeakReference> Ranges = new List<WeakReference>();
         public Story(Document doc, string name) { Doc = doc; Name = name; }
 
         public int Last { get { return Items.Count - 1; } }
@@ -174,6 +175,8 @@ namespace Microsoft.Office.Interop.Word
                 s.Start = Move(s.Start, a, b, n, caret, false);
                 s.End = Move(s.End, a, b, n, caret, true);
             }
+            Ranges.RemoveAll(w => !w.IsAlive);
+            foreach (WeakReference w in Ranges.ToArray()) { Range r = w.Target as Range; if (r != null) { r.start = Move(r.start, a, b, n, false, false); r.end = Move(r.end, a, b, n, false, true); } }
             Doc.Saved = false;
         }
 
@@ -330,7 +333,9 @@ namespace Microsoft.Office.Interop.Word
         {
             Story story = Main;
             WdProtectionType protection = WdProtectionType.wdNoProtection;
-            foreach (string line in File.ReadAllLines(file))
+            string[] lines = File.ReadAllLines(file);
+            if (lines.Length == 0 || lines[0] != "WORD STAND-IN DOCUMENT") { Main.Items.InsertRange(0, Story.Chars(string.Join("\r", lines), false)); return; }
+            foreach (string line in lines)
             {
                 string[] f = line.Split('\t');
                 if (f.Length < 2) continue;
@@ -359,7 +364,7 @@ namespace Microsoft.Office.Interop.Word
         internal readonly Story story;
         internal int start, end;
         private readonly Field code;
-        internal Range(Story story, int start, int end) { this.story = story; this.start = start; this.end = end; }
+        internal Range(Story story, int start, int end) { this.story = story; this.start = start; this.end = end; story.Ranges.Add(new WeakReference(this)); }
         internal Range(Field code) { this.code = code; }
 
         public string Text

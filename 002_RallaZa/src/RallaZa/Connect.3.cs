@@ -402,11 +402,6 @@ namespace RallaZa {
 			if (GoldMineUISystem.StartGM(true, ThreadHelper.GetResourceText("txtStartGMLinkDoc"))) {
 				if (GoldMineUISystem.AppType == ApplicationType.Word) {
 					object activeDocument = InvokeAppGetProperty("ActiveDocument");
-					// Save-as-link drops the stored RECNO so that a new link record is made
-					// instead of reusing the old one.
-					if (isFromSaveAsLink) {
-						VarDel(activeDocument, "RECNO");
-					}
 					string sAccNo = VarRead(activeDocument, "ACCNO");
 					// The document is linked to another contact than the current one. Without
 					// messages the answer defaults to No, so the save is abandoned silently.
@@ -422,6 +417,11 @@ namespace RallaZa {
 						// will write it again under the current contact.
 						GoldMineUISystem.RemoveLinkedDoc(activeDocument, null);
 						InvokeSetProperty(activeDocument, "Saved", false);
+					}
+					// Save-as-link drops the stored RECNO so that a new link record is made
+					// instead of reusing the old one.
+					if (isFromSaveAsLink) {
+						VarDel(activeDocument, "RECNO");
 					}
 					VarSave(activeDocument, "SaveLink", "2");
 					bool bSave = true;

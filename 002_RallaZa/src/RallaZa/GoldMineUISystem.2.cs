@@ -6,7 +6,7 @@ namespace RallaZa
    {
       //-------------------------------------------------------------------------------------
       // Creates the UI and system objects and hooks their events. Existing objects are kept
-      // unless forced; without force, objects are only made while GoldMine runs.
+      // (a listener registered on them stays); without force, objects are only made while GoldMine runs.
       //-------------------------------------------------------------------------------------
       public static bool CreateGMObjects(bool bForce)
       {
@@ -14,11 +14,7 @@ namespace RallaZa
          {
             if (!GoldMineUISystem.IsGMUIorSysNull())
             {
-               if (!bForce)
-               {
-                  return true;
-               }
-               GoldMineUISystem.GMSys_GoldMineShutDown();
+               return true;
             }
             if (!bForce && !ThreadHelper.IsGMRunning())
             {

@@ -767,7 +767,7 @@ namespace RallaZa
                 // the target of several Excel fields.
                 foreach (string s in this.lbMappedFields.Items)
                 {
-                    if (s.StartsWith(sExcelField))
+                    if (s.StartsWith(sExcelField + "<==>"))
                     {
                         fExists = true;
                         break;
