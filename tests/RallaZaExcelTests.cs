@@ -126,10 +126,13 @@ class P {
 
         private void StartCrm()
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gmw.exe") + "\"");
-            psi.UseShellExecute = false;
-            gmw = Process.Start(psi);
-            WaitFor(() => FindWindowA("GMFrame", null) != IntPtr.Zero);
+            // Right after Xvfb starts, gmw now and then cannot open the display; it is started again then.
+            for (int i = 0; i < 3 && (gmw == null || gmw.HasExited); i++)
+            {
+                gmw = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gmw.exe") + "\"") { UseShellExecute = false });
+                WaitFor(() => gmw.HasExited || FindWindowA("GMFrame", null) != IntPtr.Zero);
+            }
+            Assert.False(gmw.HasExited, "gmw did not start");
         }
 
         /// <summary>Runs the Excel program with the commands; returns its output lines.</summary>
@@ -196,8 +199,8 @@ class P {
             return n == null ? null : n.InnerText;
         }
 
-        /// <summary>A workbook made in the Excel stand-in: rows of cells from A1, named ranges "Name=A1:B2", saved as file.</summary>
-        private static string Workbook(string file, string[] rows, params string[] names)
+        /// <summary>A workbook in the Excel stand-in: rows of cells from A1 ("a|b|c"), named ranges ("Name=A1:B2").</summary>
+        private static Xl.Application Sheet(string[] rows, params string[] names)
         {
             Xl.Application app = new Xl.Application();
             app.NewWorkbook();
@@ -207,7 +210,12 @@ class P {
                 for (int j = 0; j < cells.Length; j++) app.ActiveCell.get_Offset(i, j).Formula = cells[j];
             }
             foreach (string n in names) app.ActiveWorkbook.Names.Add(n.Split('=')[0], n.Split('=')[1]);
-            app.ActiveWorkbook.SaveAs(file, null, null, null, null, null, Xl.XlSaveAsAccessMode.xlNoChange, null, null, null, null, null);
+            return app;
+        }
+
+        private static string Workbook(string file, string[] rows, params string[] names)
+        {
+            Sheet(rows, names).ActiveWorkbook.SaveAs(file, null, null, null, null, null, Xl.XlSaveAsAccessMode.xlNoChange, null, null, null, null, null);
             return file;
         }
 
@@ -243,12 +251,7 @@ class P {
         /// <summary>The export wizard over a workbook with a blank third header, shown as ExcelExport shows it.</summary>
         private static RallaZa.frmExcelImport Wizard(params string[] names)
         {
-            Xl.Application app = new Xl.Application();
-            app.NewWorkbook();
-            string[] rows = { "CONTACT2|CONTACT||CITY", "Dan|Delta||Leeds" };
-            for (int i = 0; i < rows.Length; i++)
-                for (int j = 0; j < 4; j++) app.ActiveCell.get_Offset(i, j).Formula = rows[i].Split('|')[j];
-            foreach (string n in names) app.ActiveWorkbook.Names.Add(n.Split('=')[0], n.Split('=')[1]);
+            Xl.Application app = Sheet(new[] { "CONTACT2|CONTACT||CITY", "Dan|Delta||Leeds" }, names);
             RallaZa.frmExcelImport f = new RallaZa.frmExcelImport();
             f.App = app;
             f.ActiveWorkbook = app.ActiveWorkbook;

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("GM_DATA")]
     public class RallaZaTests
     {
         // The add-in tells Word from Excel by the program's file name, so it is connected from a small

@@ -11,6 +11,7 @@ namespace OfficeHost
         private readonly Xl.Application app = new Xl.Application();
         private readonly DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, RowHeadersWidth = 50 };
         private bool filling;
+        private readonly string file;
 
         [STAThread]
         public static void Main(string[] args)
@@ -22,8 +23,8 @@ namespace OfficeHost
         public ExcelForm(string[] args) : base(args)
         {
             app.Version = version;
-            string file = FileArg(args);
-            if (file != null) app.Open(file); else app.NewWorkbook();
+            file = FileArg(args);
+            if (file == null) app.NewWorkbook();
             Controls.Add(grid);
             grid.BringToFront();
             grid.CellBeginEdit += (s, e) => grid.CurrentCell.Value = app.get_Range(Address(e.RowIndex, e.ColumnIndex)).Formula;
@@ -38,6 +39,13 @@ namespace OfficeHost
             AddMenu("F&ormulas",
                 "&Define Name...", (Action)DefineName,
                 "&Calculate Now", (Action)app.Calculate);
+        }
+
+        /// <summary>A workbook named on the command line opens once the add-in is connected, as Excel does.</summary>
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            if (file != null) Run(() => app.Open(file));
         }
 
         protected override object App { get { return app; } }
@@ -62,7 +70,7 @@ namespace OfficeHost
 
         protected override void ShowDocument()
         {
-            if (grid.IsCurrentCellInEditMode) return;
+            if (grid.IsCurrentCellInEditMode || app.ActiveWorkbook == null) return;
             Text = app.ActiveWorkbook.Name + " - Excel (stand-in " + version + ")";
             int rows = 20, cols = 8;
             foreach (Xl.Range c in app.Cells) { rows = Math.Max(rows, c.Row + 1); cols = Math.Max(cols, c.Column + 1); }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-[assembly: InternalsVisibleTo("gmw")]
+[assembly: InternalsVisibleTo("gmw"), InternalsVisibleTo("OfficeStandIn")]
 
 namespace GoldMine
 {

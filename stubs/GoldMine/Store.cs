@@ -101,9 +101,9 @@ namespace GoldMine
 
         public static string NewId(int len) { return Guid.NewGuid().ToString("N").ToUpperInvariant().Substring(0, len); }
 
-        static string Escape(string s) { return s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r"); }
+        internal static string Escape(string s) { return s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r"); }
 
-        static string Unescape(string s)
+        internal static string Unescape(string s)
         {
             if (s.IndexOf('\\') < 0) return s;
             StringBuilder sb = new StringBuilder();

@@ -1,6 +1,5 @@
 // Stand-in helpers for Word and Excel: the CRM stand-in's macro values (DDE server, GMMacro) and plain-file escaping.
 using System.Security;
-using System.Text;
 using System.Xml;
 
 namespace Microsoft.Office
@@ -24,17 +23,7 @@ namespace Microsoft.Office
 
     internal static class Plain
     {
-        internal static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r"); }
-        internal static string Unesc(string s)
-        {
-            StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < s.Length; i++)
-            {
-                if (s[i] != '\\' || i + 1 == s.Length) { sb.Append(s[i]); continue; }
-                char c = s[++i];
-                sb.Append(c == 't' ? '\t' : c == 'n' ? '\n' : c == 'r' ? '\r' : c);
-            }
-            return sb.ToString();
-        }
+        internal static string Esc(string s) { return GoldMine.Table.Escape(s ?? ""); }
+        internal static string Unesc(string s) { return GoldMine.Table.Unescape(s); }
     }
 }
