@@ -24,38 +24,21 @@ namespace RallaZa
 
         private void createWord11Menus()
         {
-            try
-            {
-                this.deleteWord11Menus();
-                this.GMMenu = this.createGMMenuPopup();
-                this.btnLaunchGMButton = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtLaunchGM"), 0, false);
-                this.btnLaunchGMButton.Click += this.LaunchGMButton_Click;
-                this.btnInsertGMField = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtFieldsControlCaption"), 0, true);
-                this.btnInsertGMField.Click += this.InsertGMField_Click;
-                this.btnFlat = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText(this.bFlatText ? "txtFieldFlat" : "txtFieldDynamic"), 0, false);
-                this.btnFlat.Click += this.btnFlat_Click;
-                this.btnSaveGMTemplate = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtSaveAsGMTemplate"), 0, true);
-                this.btnSaveGMTemplate.Click += this.btnSaveGMTemplate_Click;
-                this.btnUpdateGMTemplate = this.AddButtonToGMMenu(this.GMMenu, "&Update Template", 0, false);
-                this.btnUpdateGMTemplate.Click += this.btnUpdateGMTemplate_Click;
-                this.btnSaveAsLink = this.AddButtonToGMMenu(this.GMMenu, "Save as &Linked Document", 0, false);
-                this.btnSaveAsLink.Click += this.btnSaveAsLink_Click;
-                this.btnSetupButton = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtSetup"), 0, true);
-                this.btnSetupButton.Click += this.SetupButton_Click;
-                this.btnAbout = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("btnAbout"), 0, false);
-                this.btnAbout.Click += this.btnAbout_Click;
-            }
-            catch (Exception e)
-            {
-                ThreadHelper.LogException(e);
-            }
+            this.deleteWord11Menus();
+            this.create11Menus(true);
         }
 
         private void createExcel11Menus()
         {
+            this.deleteExcel11Menus();
+            this.create11Menus(false);
+        }
+
+        /// <summary>The classic menu: Word's template and link buttons, or Excel's recalc, link and export buttons.</summary>
+        private void create11Menus(bool bWord)
+        {
             try
             {
-                this.deleteExcel11Menus();
                 this.GMMenu = this.createGMMenuPopup();
                 this.btnLaunchGMButton = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtLaunchGM"), 0, false);
                 this.btnLaunchGMButton.Click += this.LaunchGMButton_Click;
@@ -63,12 +46,25 @@ namespace RallaZa
                 this.btnInsertGMField.Click += this.InsertGMField_Click;
                 this.btnFlat = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText(this.bFlatText ? "txtFieldFlat" : "txtFieldDynamic"), 0, false);
                 this.btnFlat.Click += this.btnFlat_Click;
-                this.btnRecalc = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtRecalc"), 0, false);
-                this.btnRecalc.Click += this.btnRecalc_Click;
-                this.btnSaveAsLink = this.AddButtonToGMMenu(this.GMMenu, "Save as &Linked Document", 0, true);
+                if (bWord)
+                {
+                    this.btnSaveGMTemplate = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtSaveAsGMTemplate"), 0, true);
+                    this.btnSaveGMTemplate.Click += this.btnSaveGMTemplate_Click;
+                    this.btnUpdateGMTemplate = this.AddButtonToGMMenu(this.GMMenu, "&Update Template", 0, false);
+                    this.btnUpdateGMTemplate.Click += this.btnUpdateGMTemplate_Click;
+                }
+                else
+                {
+                    this.btnRecalc = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtRecalc"), 0, false);
+                    this.btnRecalc.Click += this.btnRecalc_Click;
+                }
+                this.btnSaveAsLink = this.AddButtonToGMMenu(this.GMMenu, "Save as &Linked Document", 0, !bWord);
                 this.btnSaveAsLink.Click += this.btnSaveAsLink_Click;
-                this.btnExportExcel = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtExcelExport"), 0, false);
-                this.btnExportExcel.Click += this.btnExportExcel_Click;
+                if (!bWord)
+                {
+                    this.btnExportExcel = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtExcelExport"), 0, false);
+                    this.btnExportExcel.Click += this.btnExportExcel_Click;
+                }
                 this.btnSetupButton = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("txtSetup"), 0, true);
                 this.btnSetupButton.Click += this.SetupButton_Click;
                 this.btnAbout = this.AddButtonToGMMenu(this.GMMenu, ThreadHelper.GetResourceText("btnAbout"), 0, false);
