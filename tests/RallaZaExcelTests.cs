@@ -112,7 +112,8 @@ class P {
         {
             // gmw writes its pid; that is also the one a job started through the wait dialog.
             string pid = Path.Combine(data, "gmw.pid");
-            if (gmw == null && File.Exists(pid)) gmw = Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim()));
+            try { if (gmw == null && File.Exists(pid)) gmw = Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())); }
+            catch (ArgumentException) { }
             if (gmw != null && !gmw.HasExited) { gmw.Kill(); gmw.WaitForExit(10000); }
             WaitFor(() => FindWindowA("GMFrame", null) == IntPtr.Zero);
             Directory.Delete(data, true);

@@ -56,8 +56,13 @@ namespace Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gmw.exe") + "\"") { UseShellExecute = false };
             psi.EnvironmentVariables["GM_DATA"] = data;
-            gmw = Process.Start(psi);
-            Until(() => FindWindowA("GMFrame", null) != IntPtr.Zero);
+            // Right after Xvfb starts, gmw now and then cannot open the display; it is started again then.
+            for (int i = 0; i < 3 && (gmw == null || gmw.HasExited); i++)
+            {
+                gmw = Process.Start(psi);
+                Until(() => gmw.HasExited || FindWindowA("GMFrame", null) != IntPtr.Zero);
+            }
+            Assert.False(gmw.HasExited, "gmw did not start");
         }
 
         /// <summary>Runs the job in the program named WinWord.exe on this test's data; settings and temp files stay there too.</summary>
