@@ -27,17 +27,16 @@ using Extensibility; using Microsoft.Office.Core; using Xl = Microsoft.Office.In
 class Ctl : IRibbonControl { public string Id { get; set; } public string Tag { get; set; } public object Context { get { return null; } } }
 class Rib : IRibbonUI { public void Invalidate() {} public void InvalidateControl(string id) {} }
 class P {
-  static Queue<string> answers = new Queue<string>(); static Process gmw; static bool pending;
+  static Queue<string> answers = new Queue<string>(); static bool pending, waited;
   static object F(object o, string n) { return o.GetType().GetField(n, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o); }
   static void Drive() {
     if (pending || Application.OpenForms.Count == 0) return;
     Form f = Application.OpenForms[Application.OpenForms.Count - 1];
-    if (f is RallaZa.frmWaitingToLogIn && gmw != null) return;
+    if (f is RallaZa.frmWaitingToLogIn) { if (!waited) Console.WriteLine(""DIALOG frmWaitingToLogIn""); waited = true; return; }
     string a = answers.Count > 0 ? answers.Dequeue() : ""Cancel"";
     FieldInfo mt = f.GetType().GetField(""msgbox_text"", BindingFlags.Instance | BindingFlags.NonPublic);
     Console.WriteLine(""DIALOG "" + f.GetType().Name + "" "" + (mt != null ? mt.GetValue(f) : f.Text));
     if (f is RallaZa.frmPrefs) foreach (string n in new[] { ""grpFax"", ""grpMergePrefs"", ""gbDDESettings"", ""grpBoxMissing"" }) Console.WriteLine(""PREFS "" + n + "" "" + ((Control)F(f, n)).Visible);
-    if (a == ""run"") { ProcessStartInfo ps = new ProcessStartInfo(""mono"", Environment.GetEnvironmentVariable(""GMW"")); ps.UseShellExecute = false; ps.RedirectStandardOutput = true; gmw = Process.Start(ps); return; }
     pending = true;
     f.BeginInvoke((Action)delegate { pending = false; Answer(f, a); });
   }
@@ -82,7 +81,7 @@ class P {
           case ""export"": c.ExcelExport(ctl); break;
           case ""setup"": c.onSetup(ctl); break;
           case ""about"": c.onAbout(ctl); break;
-          case ""gm"": c.OnGM(ctl); Console.WriteLine(""RUNNING "" + (gmw != null && !gmw.HasExited)); break;
+          case ""gm"": Environment.SetEnvironmentVariable(""GM_EXE"", Environment.GetEnvironmentVariable(""GMW"").Trim('""')); c.OnGM(ctl); break;
           case ""goto"": Crm(""RecordObj"", ""<data name=\""Command\"">goto</data><data name=\""Argument\"">"" + v + ""</data>""); break;
           case ""login"": Crm(""Login"", ""<data name=\""User\"">"" + p[0] + ""</data><data name=\""pass\"">"" + p[1] + ""</data>""); break;
         }
@@ -354,10 +353,9 @@ class P {
         [Fact]
         public void SetupShowsTheExcelLayoutAboutShowsAndLaunchStartsTheCrm()
         {
-            List<string> lines = Excel("say:No", "say:Cancel", "say:OK", "say:run", "new", "setup", "about", "gm");
+            List<string> lines = Excel("say:No", "say:Cancel", "say:OK", "new", "setup", "about", "gm");
             Assert.Equal(new[] { "frmAskToStartGM", "frmPrefs", "AboutBox1", "frmWaitingToLogIn" }, Lines(lines, "DIALOG ").ConvertAll(d => d.Split(' ')[0]));
             Assert.Equal(new[] { "grpFax False", "grpMergePrefs False", "gbDDESettings False", "grpBoxMissing True" }, Lines(lines, "PREFS "));
-            Assert.Equal(new[] { "True" }, Lines(lines, "RUNNING "));
             Assert.NotEqual(IntPtr.Zero, FindWindowA("GMFrame", null));
         }
 

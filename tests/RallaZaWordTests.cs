@@ -222,7 +222,6 @@ namespace Tests
         private static readonly List<string> asked = new List<string>(), invalidated = new List<string>();
         private static readonly HashSet<Form> answered = new HashSet<Form>();
         private static readonly string gm = Environment.GetEnvironmentVariable("GM_DATA");
-        private static Process crm;
 
         private class Ctl : IRibbonControl { public string Id { get; set; } public string Tag { get; set; } public object Context { get { return null; } } }
         private class Rib : IRibbonUI { public void Invalidate() { } public void InvalidateControl(string id) { invalidated.Add(id); } }
@@ -256,7 +255,7 @@ namespace Tests
             if (Application.OpenForms.Count == 0) return;
             Form f = Application.OpenForms[Application.OpenForms.Count - 1];
             if (!f.IsHandleCreated || answered.Contains(f)) return;
-            if (f is frmWaitingToLogIn) { if (crm == null) { asked.Add("frmWaitingToLogIn"); crm = Process.Start("mono", Environment.GetEnvironmentVariable("GMW")); } return; }
+            if (f is frmWaitingToLogIn) { if (!asked.Contains("frmWaitingToLogIn")) asked.Add("frmWaitingToLogIn"); return; }
             FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             string a = say.Count > 0 ? say.Dequeue() : "Cancel";
             asked.Add(text != null ? (string)text.GetValue(f) : f is frmYesNoWithDontAsk ? ((frmYesNoWithDontAsk)f).lblMessage.Text : f.GetType().Name);
@@ -561,9 +560,12 @@ namespace Tests
 
         private static void LaunchSetupAbout()
         {
+            // GM_EXE names the CRM program, as the registry names a COM server's program: making the API objects starts it.
+            Environment.SetEnvironmentVariable("GM_EXE", Environment.GetEnvironmentVariable("GMW").Trim('"'));
             Join("12.0", "No", "save", "Cancel", "OK");
             c.OnGM(x);
             Assert.NotEqual(IntPtr.Zero, FindWindowA("GMFrame", null));
+            Assert.Equal(true, typeof(Connect).Assembly.GetType("RallaZa.ThreadHelper").GetField("IsListenerRegistered").GetValue(null));
             c.onSetup(x);
             Assert.NotEqual("JOE", Setting("GMUser"));
             Assert.NotEmpty((string)Setting("GMUser"));

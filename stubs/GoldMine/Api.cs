@@ -1,4 +1,5 @@
-// Stand-in for the CRM's COM API objects (UI, GoldMineData, GMSystemEvents), answering from the GM_DATA folder.
+// Stand-in for the CRM's COM API objects (UI, GoldMineData, GMSystemEvents), answering from the GM_DATA folder;
+// making one starts the CRM program as COM activation does (Ini.StartCrm).
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -23,6 +24,8 @@ namespace GoldMine
         public event GMEventHandler GMEvent;
         Timer timer;
         int busy;
+
+        public UIClass() { Ini.StartCrm(); }
 
         public string ExecuteCommand(string xml) { return Api.Execute(xml, this); }
 
@@ -74,6 +77,8 @@ namespace GoldMine
 
     public class GoldMineDataClass : GoldMineData
     {
+        public GoldMineDataClass() { Ini.StartCrm(); }
+
         public string ExecuteCommand(string xml) { return Api.Execute(xml, null); }
     }
 
@@ -82,6 +87,8 @@ namespace GoldMine
     {
         GoldMineShutDownHandler handlers;
         Timer timer;
+
+        public GMSystemEvents() { Ini.StartCrm(); }
 
         public event GoldMineShutDownHandler GoldMineShutDown
         {

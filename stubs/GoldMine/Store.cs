@@ -174,5 +174,18 @@ namespace GoldMine
             }
             catch { return false; }
         }
+
+        // As COM activation starts a local server: an API object made while the CRM program is not running starts
+        // the program that GM_EXE names (the LocalServer32 entry) and waits until it runs, for at most 20 seconds.
+        public static void StartCrm()
+        {
+            string exe = Environment.GetEnvironmentVariable("GM_EXE");
+            if (string.IsNullOrEmpty(exe) || CrmRunning()) return;
+            // Like a server that COM starts, the program does not write to the caller's output.
+            using (Process p = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                for (DateTime end = DateTime.Now.AddSeconds(20); !CrmRunning() && !p.HasExited && DateTime.Now < end; ) System.Threading.Thread.Sleep(100);
+            }
+        }
     }
 }

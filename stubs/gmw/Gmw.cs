@@ -40,7 +40,6 @@ namespace GoldMine
             if (file != null) PostMerge(file, fields);
             if (running) return file != null ? 0 : 1;
             string pid = Path.Combine(Table.DataDir, "gmw.pid");
-            File.WriteAllText(pid, Process.GetCurrentProcess().Id.ToString());
             Ini.SetSession("EXEDIR", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
             try { Application.Run(new Gmw()); }
             finally { File.Delete(pid); }
@@ -105,6 +104,8 @@ namespace GoldMine
         {
             base.OnHandleCreated(e);
             SetWmClass(Handle);
+            // The program counts as running (Ini.CrmRunning) once its GMFrame window is there.
+            File.WriteAllText(Path.Combine(Table.DataDir, "gmw.pid"), Process.GetCurrentProcess().Id.ToString());
         }
 
         // Follows the session (the add-in may move to another record), new contacts, and message boxes the API asks for.

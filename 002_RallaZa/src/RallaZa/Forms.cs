@@ -61,7 +61,7 @@ namespace RallaZa
         }
     }
 
-    /// <summary>Waits until the CRM runs (the user has logged in), or until Cancel.</summary>
+    /// <summary>Starts the CRM and waits until it runs (the user has logged in), or until Cancel.</summary>
     public class frmWaitingToLogIn : Form
     {
         public bool isWord = true;
@@ -93,6 +93,13 @@ namespace RallaZa
         {
             base.OnLoad(e);
             this.tmrPoll.Start();
+        }
+
+        // Making the API objects starts the CRM, so the user can log in.
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            GoldMineUISystem.CreateGMObjects(true);
         }
 
         private void tmrPoll_Tick(object sender, EventArgs e)
