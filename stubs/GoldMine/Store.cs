@@ -164,13 +164,14 @@ namespace GoldMine
         }
 
         // The CRM program writes its process id to gmw.pid while it runs.
+        public static string PidFile { get { return Path.Combine(Table.DataDir, "gmw.pid"); } }
+
         public static bool CrmRunning()
         {
             try
             {
-                string f = Path.Combine(Table.DataDir, "gmw.pid");
-                if (!File.Exists(f)) return false;
-                return !Process.GetProcessById(int.Parse(File.ReadAllText(f).Trim())).HasExited;
+                if (!File.Exists(PidFile)) return false;
+                return !Process.GetProcessById(int.Parse(File.ReadAllText(PidFile).Trim())).HasExited;
             }
             catch { return false; }
         }

@@ -39,10 +39,9 @@ namespace GoldMine
             bool running = Ini.CrmRunning();
             if (file != null) PostMerge(file, fields);
             if (running) return file != null ? 0 : 1;
-            string pid = Path.Combine(Table.DataDir, "gmw.pid");
             Ini.SetSession("EXEDIR", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
             try { Application.Run(new Gmw()); }
-            finally { File.Delete(pid); }
+            finally { File.Delete(Ini.PidFile); }
             return 0;
         }
 
@@ -105,7 +104,7 @@ namespace GoldMine
             base.OnHandleCreated(e);
             SetWmClass(Handle);
             // The program counts as running (Ini.CrmRunning) once its GMFrame window is there.
-            File.WriteAllText(Path.Combine(Table.DataDir, "gmw.pid"), Process.GetCurrentProcess().Id.ToString());
+            File.WriteAllText(Ini.PidFile, Process.GetCurrentProcess().Id.ToString());
         }
 
         // Follows the session (the add-in may move to another record), new contacts, and message boxes the API asks for.
