@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
@@ -19,7 +18,7 @@ namespace Tests
     // calls the ribbon callbacks. Dialogs are answered in order from the "say:" arguments; the CRM stand-in (gmw)
     // runs on the sample data where a job needs it.
     [Collection("GM_DATA")]
-    public class RallaZaExcelTests : IDisposable
+    public class RallaZaExcelTests : CrmTests
     {
         private const string Probe = @"
 using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Reflection; using System.Windows.Forms;
@@ -95,44 +94,10 @@ class P {
 }";
 
         private string probeExe;
-        private readonly string data, bin = AppDomain.CurrentDomain.BaseDirectory;
-        private Process gmw;
 
-        [DllImport("libwinapi.so")]
-        private static extern IntPtr FindWindowA(string cls, string name);
-
-        public RallaZaExcelTests()
+        public RallaZaExcelTests() : base("gm-xl-", 30)
         {
-            data = GoldMine.SampleData.CopyTo(Path.Combine(Path.GetTempPath(), "gm-xl-" + Guid.NewGuid().ToString("N")));
             Environment.SetEnvironmentVariable("GM_DATA", data);
-        }
-
-        public void Dispose()
-        {
-            // gmw writes its pid; that is also the one a job started through the wait dialog.
-            string pid = Path.Combine(data, "gmw.pid");
-            try { if (gmw == null && File.Exists(pid)) gmw = Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())); }
-            catch (ArgumentException) { }
-            if (gmw != null && !gmw.HasExited) { gmw.Kill(); gmw.WaitForExit(10000); }
-            WaitFor(() => FindWindowA("GMFrame", null) == IntPtr.Zero);
-            Directory.Delete(data, true);
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < end; ) System.Threading.Thread.Sleep(100);
-            Assert.True(done(), "timed out");
-        }
-
-        private void StartCrm()
-        {
-            // Right after Xvfb starts, gmw now and then cannot open the display; it is started again then.
-            for (int i = 0; i < 3 && (gmw == null || gmw.HasExited); i++)
-            {
-                gmw = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gmw.exe") + "\"") { UseShellExecute = false });
-                WaitFor(() => gmw.HasExited || FindWindowA("GMFrame", null) != IntPtr.Zero);
-            }
-            Assert.False(gmw.HasExited, "gmw did not start");
         }
 
         /// <summary>Runs the Excel program with the commands; returns its output lines.</summary>

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
 using Extensibility;
@@ -20,50 +19,13 @@ namespace Tests
     // that calls Job(name): the job joins Connect to the Word stand-in as the host does (OnConnection, GetCustomUI,
     // OnLoad), clicks the callbacks and checks the document and the CRM stand-in's tables. Dialogs are answered in order.
     [Collection("GM_DATA")]
-    public class RallaZaWordTests : IDisposable
+    public class RallaZaWordTests : CrmTests
     {
         private const string Probe = "class P { [System.STAThread] static void Main(string[] a) { int rc = 0; try { System.Reflection.Assembly.LoadFrom(a[0])"
             + ".GetType(\"Tests.RallaZaWordTests\").GetMethod(\"Job\").Invoke(null, new object[] { a[1] }); } catch (System.Exception e) { System.Console.Error.WriteLine(e); rc = 1; } System.Environment.Exit(rc); } }";
         private static string probe;
-        private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string data;
-        private Process gmw;
 
-        [DllImport("libwinapi.so")]
-        private static extern IntPtr FindWindowA(string cls, string name);
-
-        public RallaZaWordTests()
-        {
-            data = GoldMine.SampleData.CopyTo(Path.Combine(Path.GetTempPath(), "gm-wd-" + Guid.NewGuid().ToString("N")));
-        }
-
-        public void Dispose()
-        {
-            // The CRM program a job started (Launch) is known by the pid it writes.
-            try { if (gmw == null) gmw = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(data, "gmw.pid")).Trim())); } catch (Exception) { }
-            if (gmw != null && !gmw.HasExited) { gmw.Kill(); gmw.WaitForExit(10000); }
-            Until(() => FindWindowA("GMFrame", null) == IntPtr.Zero);
-            Directory.Delete(data, true);
-        }
-
-        private static void Until(Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(60); !done() && DateTime.Now < end; ) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-            Assert.True(done(), "timed out");
-        }
-
-        private void StartCrm()
-        {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "gmw.exe") + "\"") { UseShellExecute = false };
-            psi.EnvironmentVariables["GM_DATA"] = data;
-            // Right after Xvfb starts, gmw now and then cannot open the display; it is started again then.
-            for (int i = 0; i < 3 && (gmw == null || gmw.HasExited); i++)
-            {
-                gmw = Process.Start(psi);
-                Until(() => gmw.HasExited || FindWindowA("GMFrame", null) != IntPtr.Zero);
-            }
-            Assert.False(gmw.HasExited, "gmw did not start");
-        }
+        public RallaZaWordTests() : base("gm-wd-", 60) { }
 
         /// <summary>Runs the job in the program named WinWord.exe on this test's data; settings and temp files stay there too.</summary>
         private void Word(string job)
