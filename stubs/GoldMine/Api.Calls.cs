@@ -315,7 +315,7 @@ namespace GoldMine
         // The CRM program shows the box; the answer (a DialogResult number) comes back in msgbox/<id>.ans.
         static string MsgBox(Row d)
         {
-            if (!Ini.CrmRunning()) return new Reply(0, "0").ToString();
+            if (!Ini.CrmRunning()) return Fail("0");
             string dir = Path.Combine(Table.DataDir, "msgbox");
             Directory.CreateDirectory(dir);
             string f = Path.Combine(dir, DateTime.UtcNow.Ticks.ToString("D20"));
@@ -324,7 +324,7 @@ namespace GoldMine
             string ans = File.Exists(f + ".ans") ? File.ReadAllText(f + ".ans").Trim() : null;
             File.Delete(f + ".req");
             File.Delete(f + ".ans");
-            return ans == null ? new Reply(0, "0").ToString() : Ok(ans);
+            return ans == null ? Fail("0") : Ok(ans);
         }
 
         static string NewForm(Row d)
@@ -341,7 +341,7 @@ namespace GoldMine
 
         static string FormGetFieldName(Row d)
         {
-            if (Form(d) == null) return new Reply(0, string.Empty).ToString();
+            if (Form(d) == null) return Fail(string.Empty);
             Row f = Table.Load("FORMFLDS").FindAll("FORMID", d.Get("FormNo")).Find(delegate (Row r) { return r.Get("MACRO").Equals(d.Get("Field").Trim(), StringComparison.OrdinalIgnoreCase); });
             return Ok(f == null ? string.Empty : f["FIELDNAME"]);
         }
