@@ -207,5 +207,22 @@ namespace Tests
             Assert.Contains(messages, delegate (string m) { return m.Contains("cannot find the Manifest"); });
             Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "Empty")));
         }
+
+        [Fact]
+        public void AnMssqlCollectionGetsTheMssqlVariantOfAPackage()
+        {
+            string ini = Path.Combine(data, "GM.ini");
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("Engine=FIREBIRD", "Engine=MSSQL"));
+            File.Move(Path.Combine(data, "Sample.gm"), Path.Combine(data, "Sample.gmmssql"));
+            string src = Path.Combine(data, "pkg");
+            Directory.CreateDirectory(Path.Combine(src, "Sample"));
+            File.WriteAllText(Path.Combine(src, "Sample", "Readme.txt"), "no manifest");
+            new FastZip().CreateZip(Path.Combine(data, "Sample.gmfirebird"), src, true, null);
+            Run("Sample", delegate (frmCinstaller form)
+            {
+                Assert.Equal("Sample Customization", Get<Label>(form, "lbMainTitle").Text);
+            });
+            Assert.Empty(messages);
+        }
     }
 }

@@ -49,6 +49,7 @@ namespace SOLVIZA
 
         private Panel[] Panels;
         private bool m_bPackAndRebuild = false;
+        private bool m_bIsMSSQL = true;
         /// <summary>
         /// This starts true because a new window's close command is enabled.
         /// </summary>
@@ -86,7 +87,7 @@ namespace SOLVIZA
                         else
                             EnableMenuItem(hMenu, SC_CLOSE, MF_BYCOMMAND | MF_DISABLED | MF_GRAYED);
 
-                        DrawMenuBar(hMenu);
+                        DrawMenuBar(this.Handle);
                     }
                     catch (Exception e)
                     {
@@ -191,6 +192,7 @@ namespace SOLVIZA
                     // other type counts as MSSQL.
                     bIsMSSQL = !collectionEntry.ServerType.StartsWith("FIR", StringComparison.InvariantCultureIgnoreCase);
                 }
+                m_bIsMSSQL = bIsMSSQL;
 
                 // Folders are scanned in this order: startup folder, GoldMine exe folder, then its
                 // SOLVIZATemplates subfolder. The first occurrence of a name is the one that gets
@@ -933,9 +935,9 @@ namespace SOLVIZA
                             //Final GM-ized check for valid files
                             if (!File.Exists(sTemplate))
                             {
-                                if (File.Exists(sTemplateFirebird))
+                                if (File.Exists(sTemplateFirebird) && !m_bIsMSSQL)
                                     sTemplate = sTemplateFirebird;
-                                else if (File.Exists(sTemplateMSSQL))
+                                else if (File.Exists(sTemplateMSSQL) && m_bIsMSSQL)
                                     sTemplate = sTemplateMSSQL;
                             }
 
