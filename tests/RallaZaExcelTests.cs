@@ -213,10 +213,10 @@ class P {
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
         }
 
-        /// <summary>The export wizard over a workbook with a blank third header, shown as ExcelExport shows it.</summary>
+        /// <summary>The export wizard over a workbook with a third header of spaces, shown as ExcelExport shows it.</summary>
         private static RallaZa.frmExcelImport Wizard(params string[] names)
         {
-            Xl.Application app = Sheet(new[] { "CONTACT2|CONTACT||CITY", "Dan|Delta||Leeds" }, names);
+            Xl.Application app = Sheet(new[] { "CONTACT2|CONTACT|  |CITY", "Dan|Delta||Leeds" }, names);
             RallaZa.frmExcelImport f = new RallaZa.frmExcelImport();
             f.App = app;
             f.ActiveWorkbook = app.ActiveWorkbook;
@@ -389,7 +389,7 @@ class P {
             {
                 Click(f, "btnNext");
                 Click(f, "btnNext");
-                // Blank headers are left out but keep their column number; the CRM's fields follow the two address entries.
+                // Blank headers (spaces only) are left out but keep their column number; the CRM's fields follow the two address entries.
                 Assert.Equal(new[] { "CONTACT2 (Column1)", "CONTACT (Column2)", "CITY (Column4)" }, Items(f, "lbExcelFields"));
                 string[] gm = Items(f, "lbGMFields");
                 Assert.Equal(new[] { " E-Mail Address", " Website Address" }, gm.Take(2));

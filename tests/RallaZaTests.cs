@@ -30,13 +30,17 @@ class P {
     bool alive = w != null && w.IsAlive;
     ((IDTExtensibility2)c).OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
     Console.WriteLine(alive + "" "" + (w != null && w.Join(5000)));
+    RallaZa.Connect again = new RallaZa.Connect();
+    ((IDTExtensibility2)again).OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+    Console.WriteLine(""connected again"");
+    ((IDTExtensibility2)again).OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
     Environment.Exit(0);
   }
 }";
 
         private static readonly Dictionary<string, string[]> runs = new Dictionary<string, string[]>();
 
-        /// <summary>Lines: AppType, customUI XML, "watcher alive before, ended after".</summary>
+        /// <summary>Lines: AppType, customUI XML, "watcher alive before, ended after", "connected again" once loaded anew.</summary>
         private static string[] Connect(string host)
         {
             lock (runs)
@@ -106,9 +110,10 @@ class P {
         }
 
         [Fact]
-        public void DisconnectingEndsTheWatcherThread()
+        public void DisconnectingEndsTheWatcherThreadAndTheAddInConnectsAgain()
         {
             Assert.Equal("True True", Connect("Word")[2].Trim());
+            Assert.Equal("connected again", Connect("Word")[3].Trim());
         }
 
         [Fact]

@@ -141,6 +141,8 @@ namespace Tests
         [Fact]
         public void FieldNamesParseIntoMacros()
         {
+            string c2 = Path.Combine(data, "CONTACT2.tsv");
+            File.WriteAllLines(c2, File.ReadAllLines(c2).Select((l, i) => l + "\t" + (i == 0 ? "U_SHOE" : "4" + i)));
             StartCrm();
             Word("FieldNames");
         }
@@ -159,6 +161,14 @@ namespace Tests
             Assert.Equal(d.ToShortDateString(), date(d.ToString(), "&Birthday", "&Birthday"));
             Assert.Equal("20241399", date("20241399", "CONTACT2->UBIRTHDAY", "UBIRTHDAY"));
             Assert.Equal("Acme Ltd", date("Acme Ltd", "&Company", "&Company"));
+        }
+
+        [Fact]
+        public void LinkTokensAreCutAtTheDelimiterToTheLastOne()
+        {
+            Connect connect = new Connect();
+            Assert.Equal("Filename=a.doc", connect.GetTokenAt("Filename=a.doc~Sync=1", "~", 1));
+            Assert.Equal("Sync=1", connect.GetTokenAt("Filename=a.doc~Sync=1", "~", 2));
         }
 
         [Fact]
@@ -229,6 +239,15 @@ namespace Tests
                 {
                     frmPrefs p = (frmPrefs)f;
                     asked.Add(p.txtUser.Text + " " + p.txtPass.Text + " " + ((CheckBox)Field(p, "cbUseDDE")).Checked);
+                    if (a == "badpath")
+                    {
+                        // Saving on close with a folder that does not exist keeps the form open.
+                        ((RadioButton)Field(p, "rdUseOther")).Checked = true;
+                        ((TextBox)Field(p, "txtUsePath")).Text = Path.Combine(gm, "none");
+                        p.Close();
+                        asked.Add("open " + p.Visible);
+                        ((RadioButton)Field(p, "rdUseGM")).Checked = true;
+                    }
                     if (a != "save") { p.Close(); return; }
                     p.chkDontAskMeAgain.Checked = true;
                     p.txtUser.Text = "JOE";
@@ -306,16 +325,16 @@ namespace Tests
             Keys("\r");
         }
 
-        /// <summary>A template with a DDEAUTO field per macro, one a line, saved from a Word without the add-in.</summary>
+        /// <summary>A template with a DDEAUTO field per macro, one a line, saved from a Word without the add-in; a macro with a space carries its own switches, or none.</summary>
         private static string MakeTemplate(params string[] macros)
         {
             Wd.Application w = new Wd.Application();
             Wd.Document doc = w.Documents.Add("");
             foreach (string m in macros)
             {
-                w.Selection.TypeText(m + ": ");
+                w.Selection.TypeText(m.Split(' ')[0] + ": ");
                 if (m == "&Signature") doc.Fields.Add(w.Selection.Range, Wd.WdFieldType.wdFieldIncludePicture, "\"" + new Uri(Path.Combine(gm, "Sig", "MASTER.PNG")) + "\"", true);
-                else doc.Fields.Add(w.Selection.Range, Wd.WdFieldType.wdFieldDDEAuto, "GOLDMINE DATA " + m + " \\* CHARFORMAT \\t", false);
+                else doc.Fields.Add(w.Selection.Range, Wd.WdFieldType.wdFieldDDEAuto, "GOLDMINE DATA " + (m.Contains(" ") ? m : m + " \\* CHARFORMAT \\t"), false);
                 w.Selection.TypeText("\r");
             }
             doc.SaveAs(Path.Combine(gm, "letter.dot"));
@@ -422,7 +441,9 @@ namespace Tests
             Assert.True(doc.Saved);
             app.Selection.EndKey(Wd.WdUnits.wdStory);
             c.addGMDBField(Tag("&City"));
+            doc.Protect(Wd.WdProtectionType.wdAllowOnlyReading);
             c.UpdateGMTemplate(x);
+            Assert.Equal(Wd.WdProtectionType.wdAllowOnlyReading, doc.ProtectionType);
             Assert.Equal(new[] { "&DEAR", "CONTACT2->UCREDITLIM", "&CITY", "&Fax", "&Contact", "&Company", "&AccountNo" }, Macros(form));
             Assert.Contains("GOLDMINE DATA &City", File.ReadAllText(doc.FullName));
         }
@@ -484,11 +505,15 @@ namespace Tests
 
         private static void MergeOne()
         {
-            string template = MakeTemplate("&Dear", "CONTACT2->UCREDITLIM", "&CityStateZip", "&Signature");
+            string template = MakeTemplate("&Dear", "CONTACT2->UCREDITLIM", "&CityStateZip", "&Company ", "LOWER(CONTACT1->ACCOUNTNO)", "CONTACT2->UBIRTHDAY \\@ \"yyyy-MM-dd\"", "&Signature");
             Join("12.0", "Yes", "Yes");
+            // Blank documents left open are closed before the template opens.
+            app.Documents.Add("");
             string[] printed = null;
             Merge(template, "--Action=2", () => (printed = Directory.GetFiles(gm, "*.printout.txt", SearchOption.AllDirectories)).Length > 0);
-            Assert.Equal("Printer: Stand-in printer\n\n&Dear: John\nCONTACT2->UCREDITLIM: 2500.00\n&CityStateZip: London, SW1A 1AA\n&Signature: \n\n\n\f", File.ReadAllText(printed[0]).Replace("\r", ""));
+            Assert.Equal(1, app.Documents.Count);
+            Assert.Equal("Printer: Stand-in printer\n\n&Dear: John\nCONTACT2->UCREDITLIM: 2500.00\n&CityStateZip: London, SW1A 1AA\n&Company: Acme Ltd\n"
+                + "LOWER(CONTACT1->ACCOUNTNO): a2001010100001smith\nCONTACT2->UBIRTHDAY: 1970-03-12\n&Signature: \n\n\n\f", File.ReadAllText(printed[0]).Replace("\r", ""));
             files.Enqueue(Path.Combine(gm, "linked.doc"));
             Merge(template, "--Action=1 --Flag=1000000", () => File.Exists(Path.Combine(gm, "linked.doc")));
             Assert.Equal("A2001010100001SMITH", Row("CONTSUPP", Prop(app.ActiveDocument, "RECNO"))["ACCOUNTNO"]);
@@ -507,13 +532,13 @@ namespace Tests
 
         private static void MergeGroup()
         {
-            string template = MakeTemplate("&Dear", "&Company");
+            string template = MakeTemplate("&Dear", "&Company", "CONTACT1->CITY", "CITY");
             Join("12.0");
             string[] dbf = null;
             Merge(template, "--Action=2 --Range=2", () => (dbf = Directory.GetFiles(gm, "GM*.DBF")).Length > 0);
             Assert.Equal(3, BitConverter.ToInt32(File.ReadAllBytes(dbf[0]), 4));
             Wd.Document doc = app.ActiveDocument;
-            Assert.Equal(new[] { "&Contact", "&Company", "&AccountNo", "&DEAR" }, Macros(Prop(doc, "FormNo")));
+            Assert.Equal(new[] { "&Contact", "&Company", "&AccountNo", "&DEAR", "CONTACT1->CITY", "CITY" }, Macros(Prop(doc, "FormNo")));
             // The next step builds a Jet database from the export (ADOX, OleDb): there is none here, so the merge ends.
             Assert.Empty(Directory.GetFiles(gm, "*.mdb"));
             Assert.Contains("{ DDEAUTO GOLDMINE DATA &Dear", Shown(doc, true));
@@ -524,7 +549,7 @@ namespace Tests
         {
             // GM_EXE names the CRM program, as the registry names a COM server's program: making the API objects starts it.
             Environment.SetEnvironmentVariable("GM_EXE", Environment.GetEnvironmentVariable("GMW").Trim('"'));
-            Join("12.0", "No", "save", "Cancel", "OK");
+            Join("12.0", "No", "save", "Cancel", "badpath", "Yes", "OK", "OK");
             c.OnGM(x);
             Assert.NotEqual(IntPtr.Zero, FindWindowA("GMFrame", null));
             Assert.Equal(true, typeof(Connect).Assembly.GetType("RallaZa.ThreadHelper").GetField("IsListenerRegistered").GetValue(null));
@@ -534,8 +559,10 @@ namespace Tests
             Settings.Reload();
             Assert.Equal(true, Setting("DontAsk"));
             c.onSetup(x);
+            c.onSetup(x);
             c.onAbout(x);
-            Assert.Equal(new[] { Text("txtFrmStartGMQuestion"), "frmWaitingToLogIn", "frmPrefs", "  False", "frmPrefs", "JOE joe True", "AboutBox1",
+            Assert.Equal(new[] { Text("txtFrmStartGMQuestion"), "frmWaitingToLogIn", "frmPrefs", "  False", "frmPrefs", "JOE joe True", "frmPrefs", "JOE joe True",
+                Text("txtSettingsChangedSave"), Text("txtCustomPathInvalid"), "open True", "AboutBox1",
                 Text("txtVersion") + " " + typeof(Connect).Assembly.GetName().Version }, asked);
         }
 
@@ -543,16 +570,22 @@ namespace Tests
         {
             Join("12.0");
             foreach (string tag in new[] { "gmUVRegion", "CONTACT1->COMPANY (Company)", "contact1_city", "CONTACT2_UINTEREST", "gmPhone1", "          &Contact (Contact)",
-                "_" + Text("txtContacDataHeader"), Text("txtChooseGMField"), "&User_Var.Dept" })
+                "_" + Text("txtContacDataHeader"), Text("txtChooseGMField"), "&User_Var.Dept", "CONTACT2_U_SHOE", "CONTACT2->U_SHOE (Shoe size)" })
             {
                 c.addGMDBField(Tag(tag));
                 Keys("|");
             }
             List<string> codes = new List<string>();
             foreach (Wd.Field f in app.ActiveDocument.Fields) codes.Add(f.Code.Text);
-            Assert.Equal(new[] { "&User_Var.Region", "CONTACT1->COMPANY", "contact1->city", "CONTACT2->UINTEREST", "&Phone1", "&Contact", "&User_Var.Dept" },
+            Assert.Equal(new[] { "&User_Var.Region", "CONTACT1->COMPANY", "contact1->city", "CONTACT2->UINTEREST", "&Phone1", "&Contact", "&User_Var.Dept", "CONTACT2->U_SHOE", "CONTACT2->U_SHOE" },
                 codes.ConvertAll(s => s.Substring(" DDEAUTO GOLDMINE DATA ".Length, s.IndexOf(" \\") - " DDEAUTO GOLDMINE DATA ".Length)));
-            Assert.Equal("North|Acme Ltd|London|Hardware|+44 20 7946 0101|John Smith|||Sales|", Shown(app.ActiveDocument, false));
+            Assert.Equal("North|Acme Ltd|London|Hardware|+44 20 7946 0101|John Smith|||Sales|41|41|", Shown(app.ActiveDocument, false));
+            // A merge edit unlinks every CRM field of a range into its text.
+            app.Selection.HomeKey(Wd.WdUnits.wdStory);
+            app.Selection.EndKey(Wd.WdUnits.wdStory, Wd.WdMovementType.wdExtend);
+            Call("GenericUnlinkFields", app.Selection, FormActionType.MergeEdit);
+            Assert.Equal(0, app.ActiveDocument.Fields.Count);
+            Assert.Equal("North|Acme Ltd|London|Hardware|+44 20 7946 0101|John Smith|||Sales|41|41|", Shown(app.ActiveDocument, true));
         }
 
         private static void MergeData()

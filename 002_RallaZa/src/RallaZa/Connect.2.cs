@@ -32,7 +32,9 @@ namespace RallaZa
 		void IDTExtensibility2.OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
 		{
 			// Pass the application / addin object instances around:
-            Thread.CurrentThread.Name = "Primary";
+            // A thread's name can be set once only; the add-in may be loaded again in the same host.
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "Primary";
             // The current thread is named "Primary"; other code may rely on that name to spot the
             // host UI thread.
             myDDEServer = new TheDDEServer();
@@ -772,9 +774,9 @@ namespace RallaZa
                 }
                 else
                 {
-                    // With no delimiter left the whole original sString is returned, not the
-                    // remaining tail, so a number past the token count gives the full input.
-                    sToken = sString; // you are at the last token so pass back the remaining string - makes this work going from right to left
+                    // With no delimiter left the remaining tail is the last token, so a number past
+                    // the token count gives that last token.
+                    sToken = s; // you are at the last token so pass back the remaining string - makes this work going from right to left
                 }
 
                 // When nIndex is -1, nIndex + sDelim.Length is below the length only for a
@@ -938,7 +940,8 @@ namespace RallaZa
                 {
                     // Replace the _ that indicates DBName/NameFieldName with -> that indicates the pair to the Word API and internal 
                     // strucutre for display:
-                    sMacro = sMacro.Replace("_", "->");
+                    // Only the first "_" separates them; a field's own name may hold more.
+                    sMacro = sMacro.Substring(0, sMacro.IndexOf("_")) + "->" + sMacro.Substring(sMacro.IndexOf("_") + 1);
                 }
                 else
                 {    

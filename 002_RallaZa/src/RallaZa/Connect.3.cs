@@ -53,7 +53,7 @@ namespace RallaZa {
 							break;
 						}
 					}
-					sField = sField.Replace("_", "->");
+					sField = sField.Substring(0, sField.IndexOf("_")) + "->" + sField.Substring(sField.IndexOf("_") + 1);
 				} else if (sField.StartsWith("gm")) {
 					// A plain macro such as "gmFoo" becomes "&Foo".
 					sField = "&" + sField.Substring(2);
@@ -153,6 +153,7 @@ namespace RallaZa {
 			ThreadHelper.WriteLogFileLine("About button clicked");
 			AboutBox1 about = new AboutBox1();
 			about.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
+			about.Dispose();
 		}
 
 		public void SaveAsGMTemplate(IRibbonControl control) {
@@ -279,6 +280,7 @@ namespace RallaZa {
 						importForm.App = app;
 						importForm.ActiveWorkbook = app.ActiveWorkbook;
 						importForm.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
+						importForm.Dispose();
 					}
 				} else {
 					MessageBox.Show(ThreadHelper.GetResourceText("txtNotExcelMaster"), ThreadHelper.SAPPTITLE, MessageBoxButtons.OK, MessageBoxIcon.Hand);

@@ -135,6 +135,7 @@ namespace RallaZa
                         {
                             if (dictFields != null || dictCSFields != null)
                             {
+                                string sOldValue = GetFieldTextBase();
                                 try
                                 {
                                     InvokeMethod(oField, "Delete", null);
@@ -218,7 +219,7 @@ namespace RallaZa
                                                 }
                                                 else
                                                 {
-                                                    sTemp = DetermineIfDateAndFormat(sTemp, sMacro, sFieldName);
+                                                    sTemp = DetermineIfDateAndFormat(sTemp, sCodeText, sFieldName);
                                                 }
 
                                                 SetTextOnPage(sTemp);
@@ -264,24 +265,28 @@ namespace RallaZa
                                                         // directly rather than sent to the macro evaluator.
                                                         if (bFieldIsDate && sTemp.Length == 8)
                                                         {
-                                                            sTemp = DetermineIfDateAndFormat(sTemp, sMacro, sFieldName);
+                                                            sTemp = DetermineIfDateAndFormat(sTemp, sCodeText, sFieldName);
                                                         }
                                                         else
                                                         {
                                                             string eval = sNewFieldText.Replace(sFileArea + "->" + sFieldName, "\"" + sTemp + "\"");
                                                             string sCheck = GoldMineUISystem.GetMacro(eval);
                                                             // An empty evaluation result for a non-empty value
-                                                            // falls back to date formatting, and the evaluation
-                                                            // result itself is discarded in this branch.
+                                                            // falls back to date formatting; otherwise the
+                                                            // evaluation result is the text.
                                                             if (string.IsNullOrEmpty(sCheck) && !string.IsNullOrEmpty(sTemp))
                                                             {
-                                                                sTemp = DetermineIfDateAndFormat(sTemp, sMacro, sFieldName);
+                                                                sTemp = DetermineIfDateAndFormat(sTemp, sCodeText, sFieldName);
+                                                            }
+                                                            else
+                                                            {
+                                                                sTemp = sCheck;
                                                             }
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        sTemp = DetermineIfDateAndFormat(sTemp, sMacro, sFieldName);
+                                                        sTemp = DetermineIfDateAndFormat(sTemp, sCodeText, sFieldName);
                                                     }
                                                 }
                                             }
@@ -295,7 +300,7 @@ namespace RallaZa
                                                 }
                                                 else
                                                 {
-                                                    sTemp = DetermineIfDateAndFormat(sTemp, sMacro, sFieldName);
+                                                    sTemp = DetermineIfDateAndFormat(sTemp, sCodeText, sFieldName);
                                                 }
                                             }
 
@@ -567,9 +572,7 @@ namespace RallaZa
                                 else
                                 {
                                     // Without a switch in the code text, the field is flattened to
-                                    // the text it currently shows.
-                                    string sOldValue = GetFieldTextBase();
-
+                                    // the text it showed before it was deleted.
                                     SetTextOnPage(sOldValue);
                                     return found;
                                 }
@@ -809,8 +812,8 @@ namespace RallaZa
                     {
                         int iEnd = sCodeText.IndexOf("\\") - 1;
 
-                        // Unlike FlattenField, no check that iEnd is non-negative; a code without
-                        // a backslash throws here and is logged by the outer catch.
+                        // A code without a backslash switch holds the macro up to its end.
+                        if (iEnd < 0) iEnd = sCodeText.TrimEnd().Length;
                         string sMacro = sCodeText.Substring(iPos, iEnd - iPos).ToUpper();
 
                         string suffix = sCodeText.Substring(iEnd).Trim();
@@ -957,10 +960,9 @@ namespace RallaZa
 
                 int iDocs = Convert.ToInt32(GetBaseOfficeObject(InvokeGetProperty(dcol, "Count")));
 
-                // Iterates with a 1-based index because Word collections start at 1; iDocs is read
-                // once, so closing a document mid-loop shrinks the collection while later indexes
-                // still count toward the original total.
-                for (int i = 1; i <= iDocs; i++)
+                // Iterates with a 1-based index because Word collections start at 1, from the last
+                // document down, so closing one does not shift the documents still to be checked.
+                for (int i = iDocs; i >= 1; i--)
                 {
                     object oDoc = InvokeItem(dcol, i);
                     

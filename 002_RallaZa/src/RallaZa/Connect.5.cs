@@ -351,8 +351,9 @@ namespace RallaZa
 
                 int Fields = InvokeCount(oFields);
 
-                // Unlink the actual field.
-                for (int j = 1; j <= Fields; j++)
+                // Unlink the actual field, from the last one down: unlinking takes a field out of
+                // the collection, which would shift the ones after it.
+                for (int j = Fields; j >= 1; j--)
                 {
                     object oField = InvokeItem(oFields, j);
                     if (oField != null)
@@ -872,7 +873,15 @@ namespace RallaZa
 				if (bSaved)
 				{
 					// Remove functions for saved ditto copy
-					Microsoft.Office.Interop.Excel.Range oFormulaCells = xlApp.Cells.SpecialCells(Microsoft.Office.Interop.Excel.XlCellType.xlCellTypeFormulas, Microsoft.Office.Interop.Excel.XlSpecialCellsValue.xlTextValues);
+					Microsoft.Office.Interop.Excel.Range oFormulaCells = null;
+					try
+					{
+						oFormulaCells = xlApp.Cells.SpecialCells(Microsoft.Office.Interop.Excel.XlCellType.xlCellTypeFormulas, Microsoft.Office.Interop.Excel.XlSpecialCellsValue.xlTextValues);
+					}
+					catch (System.Runtime.InteropServices.COMException)
+					{
+						// Excel raises "No cells were found." when the sheet has no such formula.
+					}
 					if (oFormulaCells != null)
 						foreach (Microsoft.Office.Interop.Excel.Range oCell in oFormulaCells.Cells)
 						{

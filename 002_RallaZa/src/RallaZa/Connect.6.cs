@@ -22,8 +22,8 @@ namespace RallaZa
         /// <summary>
         /// Replaces every INCLUDEPICTURE field that points into the signature folder with the
         /// current signature picture, and refreshes LINK fields. Fields are walked by 1-based index
-        /// over the count taken once at the start. Any failure is logged and the rest of the pass
-        /// is abandoned.
+        /// from the last one down, so a field that is replaced does not shift the ones still to
+        /// come. Any failure is logged and the rest of the pass is abandoned.
         /// </summary>
         private void UpdateSig(object ActiveDocument)
         {
@@ -49,7 +49,7 @@ namespace RallaZa
 
                 bool bSigFileExists = File.Exists(sSigFile);
                 object fields = InvokeFields(ActiveDocument);
-                for (int i = 1, iend = InvokeCount(fields); i <= iend; i++)
+                for (int i = InvokeCount(fields); i >= 1; i--)
                 {
                     object field = InvokeItem(fields, i);
                     Word.WdFieldType wdfType = getFieldType(field);
@@ -492,8 +492,7 @@ namespace RallaZa
                 if (IsDocActive())
                 {
                     object oActiveDoc = InvokeAppGetProperty("ActiveDocument");
-                    // The protection type is read here but never reapplied, so the document is
-                    // left unprotected afterwards.
+                    // The protection type is read here and reapplied once the fields are scanned.
                     Word.WdProtectionType iProtected = (Word.WdProtectionType)GetBaseOfficeObject(InvokeGetProperty(oActiveDoc, "ProtectionType"));
                     UnprotectDoc(oActiveDoc);
 
@@ -559,6 +558,10 @@ namespace RallaZa
                         "&Contact;" + "&Company;" + "&AccountNo;"
                         );
                     GoldMineUISystem.CloseForm(sFormNo);
+                    if (iProtected != Word.WdProtectionType.wdNoProtection)
+                    {
+                        InvokeMethod(oActiveDoc, "Protect", new object[] { iProtected, true, missing, missing, missing });
+                    }
                     InvokeSetProperty(oView, "ShowFieldCodes", false);
                     InvokeAppSetProperty("ScreenUpdating", true);
                     InvokeAppMethod("ScreenRefresh", null);
@@ -576,12 +579,13 @@ namespace RallaZa
                 string sFieldCode = getFieldCodeText(oField);
                 // The 14 added here covers "GOLDMINE DATA" plus the following space. When the text
                 // is not found, IndexOf gives -1 and the result is 13, which the > 14 test
-                // rejects. The field name runs up to the character before the first backslash, and
-                // is upper-cased.
+                // rejects. The field name runs up to the character before the first backslash, or
+                // to the end of a code without one, and is upper-cased.
                 int nLetters = sFieldCode.IndexOf("GOLDMINE DATA", StringComparison.InvariantCultureIgnoreCase) + 14;
                 if (nLetters > 14)
                 {
                     int nendFieldName = sFieldCode.IndexOf("\\", StringComparison.InvariantCultureIgnoreCase) - 1;
+                    if (nendFieldName < 0) nendFieldName = sFieldCode.TrimEnd().Length;
                     string sFieldName = sFieldCode.ToUpper().Substring(nLetters, nendFieldName - nLetters);
                     GoldMineUISystem.FormAddFields(sFormNo, sFieldName);
                 }
@@ -796,8 +800,9 @@ namespace RallaZa
                             {
                                 InvokeDocSave(ActiveDocument);
                             }
-                            catch (TargetInvocationException)
+                            catch (TargetInvocationException ex)
                             {
+                                ThreadHelper.LogException(ex.InnerException ?? ex);
                             }
                             catch (Exception ex)
                             {

@@ -49,6 +49,7 @@ namespace RallaZa
             List<string> lstColNames = new List<string>();
             List<string> lstSQL = new List<string>();
             List<string> lstDateFields = new List<string>();
+            List<string> lstUntypedFields = new List<string>();
 
             // create a connection object, and a command object... 
             using (OleDbConnection oledbConn = new OleDbConnection(connectionString))
@@ -110,7 +111,10 @@ namespace RallaZa
                                         }
                                     }
                                     if (!bFound)
+                                    {
+                                        lstUntypedFields.Add(colName);
                                         sSQL = sSQL + "VARCHAR(" + colsize.ToString() + ") ";
+                                    }
                                 }
                                 break;
                             default:
@@ -198,8 +202,11 @@ namespace RallaZa
                                     }
                                 }
                             }
-                            else if (sValue.Length == 8 && IsAllNumbers(sValue))
+                            else if (lstUntypedFields.Contains(col) && sValue.Length == 8 && IsAllNumbers(sValue))
                             {
+                                // A string column the field list does not know has no type, so
+                                // eight digits there are still read as a date; a column known
+                                // to be of another type keeps its value.
                                 //20031225
                                 DateTime dt = new DateTime(Convert.ToInt32(sValue.Substring(0, 4)), Convert.ToInt32(sValue.Substring(4, 2)), Convert.ToInt32(sValue.Substring(6)));
                                 sValue = dt.ToShortDateString();
@@ -321,6 +328,8 @@ namespace RallaZa
                 }
                 if (string.IsNullOrEmpty(sThreadData))
                 {   //no info, suicide
+                    // Its id leaves the queue first, so the threads behind it get their turn.
+                    ThreadHelper.ThreadOrder = ThreadHelper.ThreadOrder.Substring(sMyThread.Length);
                     Thread.CurrentThread.Abort();
                     return;
                 }
@@ -536,6 +545,7 @@ namespace RallaZa
                         break;
                     }
                 }
+                rootKey.Close();
             }
 
             if (null == sRet) 
@@ -559,6 +569,7 @@ namespace RallaZa
                             break;
                         }
                     }
+                    rootKey.Close();
                 }
             }
             return sRet;
@@ -573,6 +584,7 @@ namespace RallaZa
             frmWithDont.lblMessage.Text = ThreadHelper.GetResourceText("txtTemplateOrSaveAs");
             frmWithDont.TopMost = true;
             DialogResult dr = frmWithDont.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
+            frmWithDont.Dispose();
             frmWithDont = null;
             ThreadHelper.WriteLogFileLine("LinkToDocTemplateOrSaveAs exit " + dr.ToString());
             return dr;
@@ -587,6 +599,7 @@ namespace RallaZa
             frmWithDont.lblMessage.Text = ThreadHelper.GetResourceText("txtMergeToQuery");
             frmWithDont.TopMost = true;
             DialogResult dr = frmWithDont.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
+            frmWithDont.Dispose();
             frmWithDont = null;
             ThreadHelper.WriteLogFileLine("AskAboutMergeDestination exit " + dr.ToString());
             return dr;
@@ -1025,9 +1038,10 @@ namespace RallaZa
                 string sfield = IsToBeAddedToDataSource(field);
                 if (sfield != string.Empty)
                 {
-                    // Each field name is added once; matching is case-insensitive on "name;". The
-                    // result is a semicolon-terminated list such as "CONTACT;CITY;".
-                    if ((sFields.IndexOf(sfield + ";", StringComparison.InvariantCultureIgnoreCase) == -1))
+                    // Each field name is added once; matching is case-insensitive on ";name;", so
+                    // a name that ends another one still counts. The result is a
+                    // semicolon-terminated list such as "CONTACT;CITY;".
+                    if (((";" + sFields).IndexOf(";" + sfield + ";", StringComparison.InvariantCultureIgnoreCase) == -1))
                         sFields = sFields + sfield + ";";
                 }
             }

@@ -116,9 +116,10 @@ namespace RallaZa
                     {
                         // Stops one character before the first backslash, dropping the space
                         // before a switch. For "DDE GOLDMINE DATA Contact \*", FromPos is 18,
-                        // ToPos is 25 and the result is "CONTACT". With no backslash, ToPos is -2,
-                        // Substring throws and an empty string is returned.
+                        // ToPos is 25 and the result is "CONTACT". With no backslash the name
+                        // runs to the end of the code.
                         int ToPos = strCode.IndexOf(@"\") - 1;
+                        if (ToPos < 0) ToPos = strCode.TrimEnd().Length;
                         returnValue = strCode.Substring(FromPos, ToPos - FromPos).ToUpper();
                     }
                 }
@@ -342,12 +343,12 @@ namespace RallaZa
 
                 this.InvokeSetProperty(View,
                                        "ShowHiddenText",
-                                       true);
+                                       false);
                 // Tokens 1 to 4 are account number, fax number, contact and company.
-                string starAccountNo = this.GetToken(strValues, 1).Trim();
+                strAccountNo = this.GetToken(strValues, 1).Trim();
                 strFaxNo = this.GetToken(strValues, 2).Trim();
-                string starContact = this.GetToken(strValues, 3).Trim();
-                string starCompany = this.GetToken(strValues, 4).Trim();
+                strContact = this.GetToken(strValues, 3).Trim();
+                strCompany = this.GetToken(strValues, 4).Trim();
                 // In this branch a missing fax number returns silently, without the message shown
                 // below.
                 if (string.IsNullOrEmpty(strFaxNo) || (strFaxNo == EMPTYFAX))

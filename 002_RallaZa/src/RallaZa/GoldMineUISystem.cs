@@ -559,7 +559,8 @@ namespace RallaZa
                   }
 
                   doc = GoldMineUISystem.PerformSQLQuery(sSql);
-                  XmlNode resultNode = doc.SelectSingleNode("GMAPI/data/data/data/data[@name='CONTSUPREF']");
+                  // A failed query or a stopped system gives no document, and no e-mail.
+                  XmlNode resultNode = doc == null ? null : doc.SelectSingleNode("GMAPI/data/data/data/data[@name='CONTSUPREF']");
                   if (resultNode != null)
                   {
                      string sEmail = resultNode.InnerText;
@@ -776,28 +777,33 @@ namespace RallaZa
             if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
             {
                string sArea = doc.DocumentElement.FirstChild.InnerText;
-               // move to the record
-               doc.LoadXml("<GMAPI call=\"Move\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
-               doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
-               if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
+               try
                {
-                  doc.LoadXml("<GMAPI call=\"Read\"/>");
+                  // move to the record
+                  doc.LoadXml("<GMAPI call=\"Move\"/>");
                   GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Field", sField);
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
                   doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
                   if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
                   {
-                     sRet = doc.DocumentElement.FirstChild.InnerText;
+                     doc.LoadXml("<GMAPI call=\"Read\"/>");
+                     GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                     GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Field", sField);
+                     doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
+                     if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
+                     {
+                        sRet = doc.DocumentElement.FirstChild.InnerText;
+                     }
                   }
                }
-
-               // close the table
-               doc.LoadXml("<GMAPI call=\"Close\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.GMUIExecute(doc.OuterXml);
+               finally
+               {
+                  // close the table
+                  doc.LoadXml("<GMAPI call=\"Close\"/>");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                  GoldMineUISystem.GMUIExecute(doc.OuterXml);
+               }
             }
          }
          else if (!ThreadHelper.IsGMRunning())
@@ -826,21 +832,27 @@ namespace RallaZa
             if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
             {
                string sArea = doc.DocumentElement.FirstChild.InnerText;
-               // move to the record
-               doc.LoadXml("<GMAPI call=\"Move\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
-               doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
-               // Move must succeed and report "1" for the record to count as found.
-               if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1" && doc.DocumentElement.FirstChild.InnerText == "1")
+               try
                {
-                  bRet = true;
+                  // move to the record
+                  doc.LoadXml("<GMAPI call=\"Move\"/>");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
+                  doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
+                  // Move must succeed and report "1" for the record to count as found.
+                  if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1" && doc.DocumentElement.FirstChild.InnerText == "1")
+                  {
+                     bRet = true;
+                  }
                }
-               // close the table
-               doc.LoadXml("<GMAPI call=\"Close\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.GMUIExecute(doc.OuterXml);
+               finally
+               {
+                  // close the table
+                  doc.LoadXml("<GMAPI call=\"Close\"/>");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                  GoldMineUISystem.GMUIExecute(doc.OuterXml);
+               }
             }
          }
          if (!ThreadHelper.IsGMRunning())
@@ -869,32 +881,37 @@ namespace RallaZa
             if (doc.DocumentElement.FirstChild.Attributes[0].InnerText == "1")
             {
                string sArea = doc.DocumentElement.FirstChild.InnerText;
-               // go to the top
-               doc.LoadXml("<GMAPI call=\"Move\"/>");
-               // The pointer is moved to the top before the GOTO. Delete only runs when the GOTO
-               // reports "1".
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "TOP");
-               doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
-               // move to the record to delete
-               doc.LoadXml("<GMAPI call=\"Move\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
-               doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
-
-               if (doc.DocumentElement.FirstChild.InnerText == "1")
+               try
                {
-                  doc.LoadXml("<GMAPI call=\"Delete\"/>");
+                  // go to the top
+                  doc.LoadXml("<GMAPI call=\"Move\"/>");
+                  // The pointer is moved to the top before the GOTO. Delete only runs when the GOTO
+                  // reports "1".
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "TOP");
+                  doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
+                  // move to the record to delete
+                  doc.LoadXml("<GMAPI call=\"Move\"/>");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Command", "GOTO");
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Parameter", sRecID);
+                  doc.LoadXml(GoldMineUISystem.GMUIExecute(doc.OuterXml));
+
+                  if (doc.DocumentElement.FirstChild.InnerText == "1")
+                  {
+                     doc.LoadXml("<GMAPI call=\"Delete\"/>");
+                     GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
+                     GoldMineUISystem.GMUIExecute(doc.OuterXml);
+                     bRet = true;
+                  }
+               }
+               finally
+               {
+                  // close the table
+                  doc.LoadXml("<GMAPI call=\"Close\"/>");
                   GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
                   GoldMineUISystem.GMUIExecute(doc.OuterXml);
-                  bRet = true;
                }
-
-               // close the table
-               doc.LoadXml("<GMAPI call=\"Close\"/>");
-               GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "Area", sArea);
-               GoldMineUISystem.GMUIExecute(doc.OuterXml);
             }
 
          }//if
@@ -1256,7 +1273,6 @@ namespace RallaZa
                if (File.Exists(sPath + sFile))
                {
                   bool bUserVarFound = false;
-                  // The reader is never closed in this method.
                   TextReader tr = new StreamReader(sPath + sFile);
                   try
                   {
@@ -1299,6 +1315,10 @@ namespace RallaZa
                   catch (Exception ex)
                   {
                      ThreadHelper.LogException(ex);
+                  }
+                  finally
+                  {
+                     tr.Close();
                   }
                }
             }

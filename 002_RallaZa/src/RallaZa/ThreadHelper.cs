@@ -336,8 +336,9 @@ namespace RallaZa
                         dlg = Delegate.CreateDelegate(delegateType, obj, methodName);
                         retObj = (object)obj.Invoke(dlg, paramValues);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        LogException(ex);
                     }
                 }
             }
@@ -601,7 +602,8 @@ namespace RallaZa
                     }
                 }
 
-                while (!IsGMRunning(ref pGM))
+                // Only a started process is waited for; a failed or declined start has none.
+                while (success && !IsGMRunning(ref pGM))
                     Thread.Sleep(100);
             }
 

@@ -174,7 +174,8 @@ namespace RallaZa
 
                     string sText = Convert.ToString(this.App.ActiveCell.Text);
 
-                    if (sText != string.Empty)
+                    // A header of spaces only counts as blank.
+                    if (sText.Trim() != string.Empty)
                     {
                         if (!this.isExcelFieldNameExportable(sText.Trim()))
                         {
@@ -496,6 +497,7 @@ namespace RallaZa
                 catch (Exception ex)
                 {
                     reader = null;
+                    if (conn != null) conn.Close();
                     conn = null;
                     ThreadHelper.LogException(ex);
 

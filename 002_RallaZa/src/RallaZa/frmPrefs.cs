@@ -300,6 +300,17 @@ namespace RallaZa
 				{
 					bAlreadyAskedAboutClosing = true;
 					btnSave_Click(sender, e);
+					// A rejected save leaves the changes unsaved: the form stays open with them,
+					// and closing asks again.
+					if (HasChanged())
+					{
+						bAlreadyAskedAboutClosing = false;
+						if (e is FormClosingEventArgs)
+						{
+							((FormClosingEventArgs)e).Cancel = true;
+							bClosing = false;
+						}
+					}
 					return;
 				}
 			}
@@ -401,6 +412,7 @@ namespace RallaZa
 			AboutBox1 ab = new AboutBox1();
 			// Show our About Box as a dialog of this form
 			ab.ShowDialog(this);
+			ab.Dispose();
 			ab = null;
 		}
 
