@@ -88,19 +88,19 @@ namespace RepServicesBridge
 		/// Envia una petición a  Reporting Services para que cree una nueva suscripción
 		/// </summary>
 		/// <param name="byEmail">Entrega por correo en lugar de carpeta compartida</param>
-		/// <param name="var0">URL</param>
-		/// <param name="var1">ruta del informe</param>
-		/// <param name="var2">Fecha o rango de fecha</param>
-		/// <param name="var3">Rendering</param>
-		/// <param name="var4">Filename</param>
-		/// <param name="var5">Ruta de salida</param>
-		/// <param name="var6">Usuario</param>
-		/// <param name="var7">Contraseña</param>
-		/// <param name="var8">Modo de escritura</param>
-		/// <param name="var9">Extensión automatica.</param>
-		/// <param name="var10">Incluir enlace (correo)</param>
+		/// <param name="url">URL</param>
+		/// <param name="report">ruta del informe</param>
+		/// <param name="startDateTime">Fecha o rango de fecha</param>
+		/// <param name="renderFormat">Rendering</param>
+		/// <param name="fileName">Filename</param>
+		/// <param name="outputPath">Ruta de salida</param>
+		/// <param name="userName">Usuario</param>
+		/// <param name="password">Contraseña</param>
+		/// <param name="writeMode">Modo de escritura</param>
+		/// <param name="addFileExtension">Extensión automatica.</param>
+		/// <param name="includeLink">Incluir enlace (correo)</param>
 		/// <returns>La id. de la suscripción</returns>
-		public string CreateSubscription(bool byEmail,string var0,string var1,string var2,string var3,string var4,string var5,string var6,string var7,short var8,bool var9,bool var10)
+		public string CreateSubscription(bool byEmail,string url,string report,string startDateTime,string renderFormat,string fileName,string outputPath,string userName,string password,short writeMode,bool addFileExtension,bool includeLink)
 		{	
 			// A new proxy is created for each call and the URL is taken from the caller, so one
 			// component instance can serve several servers.
@@ -110,53 +110,52 @@ namespace RepServicesBridge
 			// server.
 			rs.Credentials = System.Net.CredentialCache.DefaultCredentials;
 			
-			rs.Url =var0;
+			rs.Url =url;
 
 			// Setup the configuration information and subscription values.
 			
 			RepServicesBridge.ReportingServiceFolder.ExtensionSettings configInfo = new RepServicesBridge.ReportingServiceFolder.ExtensionSettings();
-			string report = var1;
 			string subscriptionDescription = null;
 			string eventName = "TimedSubscription"; 
 			// The schedule holds only a start time and no recurrence element.
 			string eventData = "<ScheduleDefinition>";
-			// var2 is placed into the XML as it is, without escaping. It must be text that is
+			// startDateTime is placed into the XML as it is, without escaping. It must be text that is
 			// valid inside the StartDateTime element, or the server rejects the schedule.
-			eventData += "<StartDateTime>" + var2 + "</StartDateTime>";
+			eventData += "<StartDateTime>" + startDateTime + "</StartDateTime>";
 			eventData += "</ScheduleDefinition>";
   
 			if (!byEmail)
 			{
-				// Example: with var5 "\\srv\out" and var4 "sales", the description is "Save in
+				// Example: with outputPath "\\srv\out" and fileName "sales", the description is "Save in
 				// \\srv\out as sales".
-				subscriptionDescription = "Save in " + var5 + " as " + var4;
+				subscriptionDescription = "Save in " + outputPath + " as " + fileName;
 
 				// Create parameter values
 
 				RepServicesBridge.ReportingServiceFolder.ParameterValue[] param = new RepServicesBridge.ReportingServiceFolder.ParameterValue[7];
 				param[0] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[0].Name = "FILENAME";
-				param[0].Value = var4;
+				param[0].Value = fileName;
 				param[1] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[1].Name = "FILEEXTN";
 				// The delivery settings are all strings, so the flag is sent as "True" or "False".
-				param[1].Value = (var9) ? "True" : "False";
+				param[1].Value = (addFileExtension) ? "True" : "False";
 				param[2] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[2].Name = "PATH";
-				param[2].Value = var5;
+				param[2].Value = outputPath;
 				param[3] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[3].Name = "RENDER_FORMAT";
-				param[3].Value = var3;
+				param[3].Value = renderFormat;
 				param[4] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[4].Name = "USERNAME";
-				param[4].Value = var6;
+				param[4].Value = userName;
 				param[5] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[5].Name = "PASSWORD";
-				param[5].Value = var7;
+				param[5].Value = password;
 				param[6] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[6].Name = "WRITEMODE";
 				// Any value other than 0 or 1, including negative numbers, selects AutoIncrement.
-				switch (var8)
+				switch (writeMode)
 				{
 					case 0:
 						param[6].Value ="None";
@@ -175,38 +174,38 @@ namespace RepServicesBridge
 			}
 			else
 			{
-				// In e-mail mode var5 serves as both the description and the subject. var4 holds
-				// the recipient and var6 holds the comment, not a file name and a user.
-				subscriptionDescription = var5;
+				// In e-mail mode outputPath serves as both the description and the subject. fileName holds
+				// the recipient and userName holds the comment, not a file name and a user.
+				subscriptionDescription = outputPath;
 
 				// Create parameter values
 				RepServicesBridge.ReportingServiceFolder.ParameterValue[] emailparam = new RepServicesBridge.ReportingServiceFolder.ParameterValue[8];
 				emailparam[0] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[0].Name = "TO";
-				emailparam[0].Value = var4;
+				emailparam[0].Value = fileName;
 				emailparam[2] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[2].Name = "IncludeReport";
-				// In e-mail mode var9 controls whether the report is attached to the message, not
+				// In e-mail mode addFileExtension controls whether the report is attached to the message, not
 				// the file extension.
-				emailparam[2].Value = (var9) ? "True" : "False";
+				emailparam[2].Value = (addFileExtension) ? "True" : "False";
 				emailparam[3] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[3].Name = "RenderFormat";
-				emailparam[3].Value = var3;
+				emailparam[3].Value = renderFormat;
 				emailparam[4] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[4].Name = "Subject";
-				// Only an exact empty string selects the default subject. A null var5 fails this
+				// Only an exact empty string selects the default subject. A null outputPath fails this
 				// test, so null is passed on as the subject.
-				if (var5 == String.Empty)
+				if (outputPath == String.Empty)
 					emailparam[4].Value = "@ReportName was executed at @ExecutionTime";
 				else
-					emailparam[4].Value = var5;
+					emailparam[4].Value = outputPath;
 
 				emailparam[5] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[5].Name = "Comment";
-				emailparam[5].Value = var6;
+				emailparam[5].Value = userName;
 				emailparam[6] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[6].Name = "IncludeLink";
-				emailparam[6].Value = (var10) ? "True" : "False";
+				emailparam[6].Value = (includeLink) ? "True" : "False";
 				emailparam[7] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[7].Name = "Priority";
 				emailparam[7].Value = "NORMAL";
@@ -236,26 +235,26 @@ namespace RepServicesBridge
 		/// Obtiene la lista de informes accesible desde la URL pasada como
 		/// parámetro.
 		/// </summary>
-		/// <param name="var0">Una cadena con la url del servicio reporting.</param>
+		/// <param name="url">Una cadena con la url del servicio reporting.</param>
 		/// <returns></returns>
-		public string  GetReports(String var0)
+		public string  GetReports(String url)
 		{
 			RepServicesBridge.ReportingServiceFolder.ReportingService rs = new RepServicesBridge.ReportingServiceFolder.ReportingService();
 			rs.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
-			rs.Url = var0;
+			rs.Url = url;
 			string val=null;
 			try
 			{
 					
 				// The second argument is true, so the listing covers the whole catalog below the
 				// root, including the contents of subfolders.
-				RepServicesBridge.ReportingServiceFolder.CatalogItem[] folders = rs.ListChildren(@"/", true);
-				if (folders!=null)
+				RepServicesBridge.ReportingServiceFolder.CatalogItem[] items = rs.ListChildren(@"/", true);
+				if (items!=null)
 				{
-					foreach (RepServicesBridge.ReportingServiceFolder.CatalogItem var in folders)
+					foreach (RepServicesBridge.ReportingServiceFolder.CatalogItem item in items)
 					{
-						switch (var.Type)
+						switch (item.Type)
 						{
 							// Only items of type Report are kept. Folders, linked reports,
 							// resources and data sources are skipped.
@@ -265,7 +264,7 @@ namespace RepServicesBridge
 								// the result is "/Sales/Q1;/HR/Staff;", always ending in a
 								// semicolon. If no report is found, the method returns null rather
 								// than an empty string.
-								val +=var.Path + ";";
+								val +=item.Path + ";";
 								break;
 						}
 					}
@@ -284,21 +283,21 @@ namespace RepServicesBridge
 		/// <summary>
 		/// Elimina una suscripción
 		/// </summary>
-		/// <param name="var0">URL</param>
-		/// <param name="var1">Id. de la suscripción</param>
+		/// <param name="url">URL</param>
+		/// <param name="subscriptionId">Id. de la suscripción</param>
 		/// <returns></returns>
-		public string DelSubscription(string var0,string var1)
+		public string DelSubscription(string url,string subscriptionId)
 		{
 			string ret=null;
 			RepServicesBridge.ReportingServiceFolder.ReportingService rs = new RepServicesBridge.ReportingServiceFolder.ReportingService();
 			rs.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
-			rs.Url = var0;
+			rs.Url = url;
 			try
 			{
 				// A null return means the deletion succeeded. Any other value is "Error:" followed
 				// by the server's message.
-				rs.DeleteSubscription(var1);
+				rs.DeleteSubscription(subscriptionId);
 			}
 			catch (SoapException e)
 			{
@@ -313,62 +312,60 @@ namespace RepServicesBridge
 		/// Actualiza la información de una suscripción.
 		/// </summary>
 		/// <param name="byEmail">Entrega por correo en lugar de carpeta compartida</param>
-		/// <param name="var0">URL</param>
-		/// <param name="var2">Fecha o rango de fecha</param>
-		/// <param name="var3">Rendering</param>
-		/// <param name="var4">Filename</param>
-		/// <param name="var5">Ruta de salida</param>
-		/// <param name="var6">Usuario</param>
-		/// <param name="var7">Contraseña</param>
-		/// <param name="var8">Modo de escritura</param>
-		/// <param name="var9">Extensión automatica.</param>
-		/// <param name="var10">Incluir enlace (correo)</param>
-		/// <param name="var11">SubscriptionId</param>
+		/// <param name="url">URL</param>
+		/// <param name="startDateTime">Fecha o rango de fecha</param>
+		/// <param name="renderFormat">Rendering</param>
+		/// <param name="fileName">Filename</param>
+		/// <param name="outputPath">Ruta de salida</param>
+		/// <param name="userName">Usuario</param>
+		/// <param name="password">Contraseña</param>
+		/// <param name="writeMode">Modo de escritura</param>
+		/// <param name="addFileExtension">Extensión automatica.</param>
+		/// <param name="includeLink">Incluir enlace (correo)</param>
+		/// <param name="subscriptionId">The id that CreateSubscription returned, without the "Error:" prefix</param>
 		/// <returns></returns>
-		public string UpdateSubscription(bool byEmail,string var0,string var2,string var3,string var4,string var5,string var6,string var7,short var8,bool var9,bool var10,string var11)
+		public string UpdateSubscription(bool byEmail,string url,string startDateTime,string renderFormat,string fileName,string outputPath,string userName,string password,short writeMode,bool addFileExtension,bool includeLink,string subscriptionId)
 		{
 			RepServicesBridge.ReportingServiceFolder.ReportingService rs = new RepServicesBridge.ReportingServiceFolder.ReportingService();
 			rs.Credentials = System.Net.CredentialCache.DefaultCredentials;
 			
-			rs.Url = var0;
+			rs.Url = url;
 			RepServicesBridge.ReportingServiceFolder.ExtensionSettings configInfo = new RepServicesBridge.ReportingServiceFolder.ExtensionSettings();
-			// var11 is the id that CreateSubscription returned, without the "Error:" prefix.
-			string subscriptionId = var11;
 			string subscriptionDescription = null;
 			string eventName = "TimedSubscription";
 			string eventData = "<ScheduleDefinition>";
 			// The schedule and extension settings are rebuilt in full, the same way as in
 			// CreateSubscription. Every field is replaced, so the caller must pass all values
 			// again, not only the ones that changed.
-			eventData = eventData + "<StartDateTime>" + var2 + "</StartDateTime>";
+			eventData = eventData + "<StartDateTime>" + startDateTime + "</StartDateTime>";
 			eventData += "</ScheduleDefinition>";
 
 			if (!byEmail)
 			{
-				subscriptionDescription = "Save in " + var5 + " as " + var4;
+				subscriptionDescription = "Save in " + outputPath + " as " + fileName;
 				// Create parameter values
 				RepServicesBridge.ReportingServiceFolder.ParameterValue[] param = new RepServicesBridge.ReportingServiceFolder.ParameterValue[7];
 				param[0] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[0].Name = "FILENAME";
-				param[0].Value = var4;
+				param[0].Value = fileName;
 				param[1] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[1].Name = "FILEEXTN";
-				param[1].Value = (var9) ? "True" : "False";
+				param[1].Value = (addFileExtension) ? "True" : "False";
 				param[2] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[2].Name = "PATH";
-				param[2].Value = var5;
+				param[2].Value = outputPath;
 				param[3] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[3].Name = "RENDER_FORMAT";
-				param[3].Value = var3;
+				param[3].Value = renderFormat;
 				param[4] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[4].Name = "USERNAME";
-				param[4].Value = var6;
+				param[4].Value = userName;
 				param[5] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[5].Name = "PASSWORD";
-				param[5].Value = var7;
+				param[5].Value = password;
 				param[6] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				param[6].Name = "WRITEMODE";
-				switch (var8)
+				switch (writeMode)
 				{
 					case 0:
 						param[6].Value ="None";
@@ -387,32 +384,32 @@ namespace RepServicesBridge
 			}
 			else
 			{
-				subscriptionDescription = var5;
+				subscriptionDescription = outputPath;
 
 				// Create parameter values
 				RepServicesBridge.ReportingServiceFolder.ParameterValue[] emailparam = new RepServicesBridge.ReportingServiceFolder.ParameterValue[8];
 				emailparam[0] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[0].Name = "TO";
-				emailparam[0].Value = var4;
+				emailparam[0].Value = fileName;
 				emailparam[2] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[2].Name = "IncludeReport";
-				emailparam[2].Value = (var9) ? "True" : "False";
+				emailparam[2].Value = (addFileExtension) ? "True" : "False";
 				emailparam[3] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[3].Name = "RenderFormat";
-				emailparam[3].Value = var3;
+				emailparam[3].Value = renderFormat;
 				emailparam[4] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[4].Name = "Subject";
-				if (var5 == String.Empty)
+				if (outputPath == String.Empty)
 					emailparam[4].Value = "@ReportName was executed at @ExecutionTime";
 				else
-					emailparam[4].Value = var5;
+					emailparam[4].Value = outputPath;
 
 				emailparam[5] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[5].Name = "Comment";
-				emailparam[5].Value = var6;
+				emailparam[5].Value = userName;
 				emailparam[6] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[6].Name = "IncludeLink";
-				emailparam[6].Value = (var10) ? "True" : "False";
+				emailparam[6].Value = (includeLink) ? "True" : "False";
 				emailparam[7] = new RepServicesBridge.ReportingServiceFolder.ParameterValue();
 				emailparam[7].Name = "Priority";
 				emailparam[7].Value = "NORMAL";
