@@ -226,7 +226,7 @@ namespace RepServicesBridge
 			{
 				// A SOAP fault is returned through the same string as a successful id, prefixed
 				// with "Error:". Callers tell the two apart only by that prefix.
-				subscriptionID ="Error:" + e.Message.ToString();
+				subscriptionID ="Error:" + e.Message;
 			}
 			return subscriptionID;
 		}
@@ -275,7 +275,7 @@ namespace RepServicesBridge
 				// A SOAP fault replaces any partial list with "Error:" plus the message, so
 				// callers must check the prefix before splitting on semicolons. Other exception
 				// types are not caught and reach the COM caller as a failure.
-				val="Error:" + e.Message.ToString();
+				val="Error:" + e.Message;
 			}
 			return val;
 		}
@@ -301,7 +301,7 @@ namespace RepServicesBridge
 			}
 			catch (SoapException e)
 			{
-				ret="Error:"+e.Message.ToString();
+				ret="Error:"+e.Message;
 			}
 			return ret;
 		}
@@ -428,7 +428,7 @@ namespace RepServicesBridge
 			}
 			catch (SoapException e)
 			{
-				 Status ="Error:" + e.Message.ToString() ;
+				 Status ="Error:" + e.Message ;
 			}
 			// The report path cannot be changed here, because only the id identifies the
 			// subscription.
