@@ -945,7 +945,7 @@ namespace SOLVIZA
                             {
                                 try
                                 {
-                                    SOLVIZA.SharpZipLib.Zip.FastZip fz = new SOLVIZA.SharpZipLib.Zip.FastZip();
+                                    ICSharpCode.SharpZipLib.Zip.FastZip fz = new ICSharpCode.SharpZipLib.Zip.FastZip();
                             
                                     fz.ExtractZip(sTemplate, sAppPath, string.Empty);
                                     // Extraction goes into the temp folder, and the package must
@@ -963,7 +963,7 @@ namespace SOLVIZA
                                         SetPanelLocation();
                                     }
                                 }
-                                catch (SOLVIZA.SharpZipLib.SharpZipBaseException e1)
+                                catch (ICSharpCode.SharpZipLib.SharpZipBaseException e1)
                                 {
                                     ThreadHelper.WriteLogFileLine(e1.ToString());
                                     MessageBox.Show(e1.ToString());
