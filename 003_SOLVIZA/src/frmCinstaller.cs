@@ -513,7 +513,7 @@ namespace SOLVIZA
                     Panels[1] = pnlWelcome;
                     Panels[2] = pnOptions;
                     Panels[3] = pnBackup;
-                    Panels[4] = pnFinish;
+                    Panels[LASTPANEL] = pnFinish;
 
                     // The designer canvas is much larger than this. The form is shrunk to show
                     // just the picture, the active panel at x = 158 (158 + 327 = 485) and the
