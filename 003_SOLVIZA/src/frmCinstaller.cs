@@ -151,13 +151,13 @@ namespace SOLVIZA
                 cmbTemplateLists.Items.Add(" Please choose a template...");
                 cmbTemplateLists.Sorted = true;
 
-                string sExeName = System.Windows.Forms.Application.StartupPath;
+                string sStartupDir = System.Windows.Forms.Application.StartupPath;
 
 
-                if (!sExeName.EndsWith("\\"))
-                    sExeName += "\\";
+                if (!sStartupDir.EndsWith("\\"))
+                    sStartupDir += "\\";
 
-                sExeName += "SOLVIZATemplates\\";
+                sStartupDir += "SOLVIZATemplates\\";
 
                 //Get path to GoldMine exe, in case it differs from the Customizer exe
                 string sExeDir = GMActions.GetMacro(null, "&ExeDir");
@@ -197,7 +197,7 @@ namespace SOLVIZA
                 // Folders are scanned in this order: startup folder, GoldMine exe folder, then its
                 // SOLVIZATemplates subfolder. The first occurrence of a name is the one that gets
                 // listed.
-                AddFilesToComboBox(sExeName, cmbTemplateLists, bIsMSSQL);
+                AddFilesToComboBox(sStartupDir, cmbTemplateLists, bIsMSSQL);
 
                 try
                 {
@@ -879,16 +879,16 @@ namespace SOLVIZA
 
                         try
                         {
-                            string sExeName = System.Windows.Forms.Application.StartupPath;
+                            string sStartupDir = System.Windows.Forms.Application.StartupPath;
 
-                            if (!sExeName.EndsWith("\\"))
-                                sExeName += "\\";
+                            if (!sStartupDir.EndsWith("\\"))
+                                sStartupDir += "\\";
 
-                            sExeName += "SOLVIZATemplates\\";
+                            sStartupDir += "SOLVIZATemplates\\";
 
                             // The suffixes are appended to ".gm", giving ".gmmssql" and
                             // ".gmfirebird".
-                            string sTemplate = sExeName + cmbTemplateLists.SelectedItem.ToString() + ".gm";
+                            string sTemplate = sStartupDir + cmbTemplateLists.SelectedItem.ToString() + ".gm";
 
                             string sTemplateMSSQL = sTemplate + "mssql";
 
