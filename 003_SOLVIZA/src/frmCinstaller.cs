@@ -777,17 +777,17 @@ namespace SOLVIZA
                                     // The name takes the form
                                     // Lookup.ini.<month>_<day>_<yy>.SOLVIZA.bak, with month and
                                     // day written without leading zeros.
-                                    string sBKExtension = "Lookup.ini" + "." + System.DateTime.Now.Month.ToString() + "_" + System.DateTime.Now.Day.ToString() + "_" + System.DateTime.Now.Year.ToString().Substring(2) + ".SOLVIZA.bak";
+                                    string sBKFileName = "Lookup.ini" + "." + System.DateTime.Now.Month.ToString() + "_" + System.DateTime.Now.Day.ToString() + "_" + System.DateTime.Now.Year.ToString().Substring(2) + ".SOLVIZA.bak";
 
                                     // ".bak" is appended until the name is unused, so earlier
                                     // backups made on the same day are kept.
-                                    while (File.Exists(sIniPath + sBKExtension))
-                                        sBKExtension += ".bak";
+                                    while (File.Exists(sIniPath + sBKFileName))
+                                        sBKFileName += ".bak";
 
                                     // The old file is copied before it is deleted. If writing the
                                     // new file fails, the backup copy still holds the original
                                     // content.
-                                    File.Copy(sTargetPath, sIniPath + sBKExtension);
+                                    File.Copy(sTargetPath, sIniPath + sBKFileName);
                                     File.Delete(sTargetPath);
                                 }
                                 StreamWriter sw = File.CreateText(sTargetPath);
