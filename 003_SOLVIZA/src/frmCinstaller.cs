@@ -817,8 +817,7 @@ namespace SOLVIZA
                 // happens directly.
                 if (m_nActivePanel != LASTPANEL)
                 {
-                    DialogResult choice = MessageBox.Show("Are you sure you want to exit?", Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                    if (choice == DialogResult.Yes)
+                    if (MessageBox.Show("Are you sure you want to exit?", Application.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                         Close();
                 }
                 else
