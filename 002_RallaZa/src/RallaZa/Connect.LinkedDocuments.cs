@@ -402,7 +402,7 @@ namespace RallaZa
 
 		public void ClearAttachedTemplate(Document ActiveDocument, bool bSave)
 		{
-			object oActiveDocument = ((object)ActiveDocument);
+			object oActiveDocument = ActiveDocument;
 			ClearAttachedTemplate(oActiveDocument, bSave);
 		}
 

@@ -87,10 +87,10 @@ namespace RallaZa
 
 		private bool bIsStartingUpWord = true;
 		private double OfficeVer = 11d;
-		private object wdStory = (object)word.WdUnits.wdStory;
+		private object wdStory = word.WdUnits.wdStory;
 		private object missing = System.Reflection.Missing.Value;
-		private object FALSE = (object)false;
-		private object TRUE = (object)true;
+		private object FALSE = false;
+		private object TRUE = true;
 
 		public Connect()
 		{
@@ -146,7 +146,7 @@ namespace RallaZa
 				this.SavingAlready = true;
 				try
 				{
-					((word.Document)doc).Saved = false;
+					doc.Saved = false;
 					// Prompts appear only for documents that contain GoldMine fields and only when
 					// the API can be started without asking the user; otherwise the save proceeds
 					// untouched.

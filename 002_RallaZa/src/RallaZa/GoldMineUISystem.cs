@@ -2107,7 +2107,7 @@ namespace RallaZa
             GoldMineUISystem.helpGetSimpleXmlRet(doc, ref sMessage);
          }
          // The log label says FormClearFields although this is FormCreateFile.
-         ThreadHelper.WriteLogFileLine("FormClearFields exit - " + sMessage.ToString());
+         ThreadHelper.WriteLogFileLine("FormClearFields exit - " + sMessage);
       }//FormCreateFile()
       //-------------------------------------------------------------------------------------
       //-------------------------------------------------------------------------------------

@@ -327,14 +327,14 @@ namespace RallaZa
                             ConstructorBuilder cb = tb.DefineConstructor(MethodAttributes.RTSpecialName | MethodAttributes.HideBySig | MethodAttributes.SpecialName, CallingConventions.Standard, new Type[] { typeof(object), typeof(System.IntPtr) });
                             cb.SetImplementationFlags(MethodImplAttributes.CodeTypeMask);
                             MethodBuilder mb = tb.DefineMethod("Invoke", MethodAttributes.Virtual | MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig, 
-                                (Type)obj.GetType().GetMethod(methodName).ReturnType, pTypes);
+                                obj.GetType().GetMethod(methodName).ReturnType, pTypes);
 
                             mb.SetImplementationFlags(MethodImplAttributes.CodeTypeMask);
                             delegateType = tb.CreateType();
                             methodLookup.Add(sKey, delegateType);
                         }
                         dlg = Delegate.CreateDelegate(delegateType, obj, methodName);
-                        retObj = (object)obj.Invoke(dlg, paramValues);
+                        retObj = obj.Invoke(dlg, paramValues);
                     }
                     catch (Exception ex)
                     {
