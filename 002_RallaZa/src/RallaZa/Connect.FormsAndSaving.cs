@@ -30,16 +30,14 @@ namespace RallaZa
             try
             {
                 string sSigFile = GetSigFile();
-                object obj;
 
                 InvokeAppSetProperty("ScreenUpdating", true);
 
                 // Moving the selection to the start of the story first means the later field
                 // selections begin from a known position.
-                obj = Word.WdUnits.wdStory;
                 InvokeMethod(InvokeAppSelection(), "HomeKey",
                     new object[] {
-                        obj, missing
+                        wdStory, missing
                     });
 
                 // The signature folder is kept in two forms, a plain path and a URI form, because
@@ -499,10 +497,9 @@ namespace RallaZa
                     InvokeStatusBarText("txtScanning");
                     InvokeAppSetProperty("ScreenUpdating", false);
 
-                    object ounit = Word.WdUnits.wdStory;
                     object oSelection;
                     oSelection = InvokeAppGetProperty("Selection");
-                    InvokeMethod(oSelection, "HomeKey", new object[] { ounit, missing });
+                    InvokeMethod(oSelection, "HomeKey", new object[] { wdStory, missing });
                     object oWindow = InvokeAppGetProperty("ActiveWindow");
                     object oView = InvokeGetProperty(oWindow, "View");
                     InvokeSetProperty(oView, "ShowFieldCodes", false);

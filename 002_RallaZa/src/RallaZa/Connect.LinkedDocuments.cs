@@ -631,9 +631,7 @@ namespace RallaZa
 			{
 				if (ActiveWorkBook != null)
 				{
-					object oProps = ActiveWorkBook.CustomDocumentProperties;
-
-					DocumentProperties customWBProps = (DocumentProperties)oProps;
+					DocumentProperties customWBProps = (DocumentProperties)ActiveWorkBook.CustomDocumentProperties;
 
 					foreach (DocumentProperty p in customWBProps)
 					{
@@ -999,8 +997,7 @@ namespace RallaZa
 		private string GetSigDirPath()
 		{
 			string sGMINIFile = GetGmIniPath();
-			string SigDir = ReadIni("GoldMine", "SigDir", string.Empty, sGMINIFile);
-			return SigDir;
+			return ReadIni("GoldMine", "SigDir", string.Empty, sGMINIFile);
 		}
 		private string GetSigFile()
 		{

@@ -66,8 +66,6 @@ namespace RallaZa
 
                 ThreadHelper.InstanceProperties = "GoldMine PLUS Office 2007 v" + Assembly.GetExecutingAssembly().GetName().Version.ToString() + " " + sCompileType + " (" + Assembly.GetCallingAssembly().Location + ")";
                 ThreadHelper.WriteLogFileLine(GoldMineUISystem.AppType.ToString() + " " + System.Windows.Forms.Application.ProductVersion + " (" + System.Windows.Forms.Application.ExecutablePath + ")  Entry Point for " + ThreadHelper.InstanceProperties);
-
-                Type typeParams = application.GetType();
             }
             catch (Exception ex)
             {
@@ -713,9 +711,7 @@ namespace RallaZa
                 {
                     // ...and y is not null, compare the
                     // two strings.
-                    int retval = x.sDB.CompareTo(y.sDB);
-
-                    return retval;
+                    return x.sDB.CompareTo(y.sDB);
                 }
             }
         }

@@ -367,8 +367,7 @@ namespace RallaZa
             IntPtr ptr = FindWindowA(sApp, null);
             if (ptr != IntPtr.Zero)
             {
-                bool flag = Convert.ToBoolean(IsWindowVisible(ptr));
-                return flag;
+                return Convert.ToBoolean(IsWindowVisible(ptr));
             }
             return false;
         }

@@ -247,7 +247,6 @@ namespace RallaZa
             this.lbGMFields.Sorted = true;
 
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc = new XmlDocument();
             xmlDoc.LoadXml("<GMAPI call=\"GetFields\"/>");
 
             GoldMineData gmData = new GoldMineDataClass();
@@ -392,8 +391,7 @@ namespace RallaZa
         {
             // Jet 4.0 with "Excel 8.0" reads the workbook file on disk. HDR=Yes takes the first
             // row as column names, and IMEX=1 reads mixed-type columns as text.
-            string sRet = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + sFile + "\";Extended Properties=\"Excel 8.0;HDR=Yes;IMEX=1\";";
-            return sRet;
+            return "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=\"" + sFile + "\";Extended Properties=\"Excel 8.0;HDR=Yes;IMEX=1\";";
         }
 
         /// <summary>
@@ -461,12 +459,11 @@ namespace RallaZa
                     String sFileName = ThreadHelper.FixPath(Environment.GetEnvironmentVariable("TEMP"));
                     sFileName += Guid.NewGuid().ToString("N");
                     sFileName += ".xls";
-                    object outName = sFileName;
 
                     try
                     {
                         ThreadHelper.WriteLogFileLine("Attempting to save: " + sFileName);
-                        this.ActiveWorkbook.SaveAs(outName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, XlSaveAsAccessMode.xlNoChange, Missing.Value, false, Missing.Value, Missing.Value, Missing.Value);
+                        this.ActiveWorkbook.SaveAs(sFileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, XlSaveAsAccessMode.xlNoChange, Missing.Value, false, Missing.Value, Missing.Value, Missing.Value);
                     }
                     catch (Exception ex)
                     {
@@ -602,8 +599,7 @@ namespace RallaZa
 
                 if (sName != null && sName != string.Empty)
                 {
-                    object sExcelName = sName;
-                    this.ExcelName = this.App.Names.Item(sExcelName, Missing.Value, Missing.Value);
+                    this.ExcelName = this.App.Names.Item(sName, Missing.Value, Missing.Value);
 
                     // Tag records which range the mappings belong to. Switching to another range
                     // clears them, and returning to the same range keeps them.
