@@ -87,7 +87,7 @@ namespace RallaZa
                             case "STRING":
                                 // Provider types 201 and 203 are long string and long wide-string
                                 // types; these become MEMO instead of a sized VARCHAR.
-                                if ((int)coladx == 201 || (int)coladx == 203)
+                                if (coladx == ADOX.DataTypeEnum.adLongVarChar || coladx == ADOX.DataTypeEnum.adLongVarWChar)
                                     sSQL = sSQL + "MEMO ";  // oops, seems like memos don't store type properly
                                 else
                                 {

@@ -817,9 +817,9 @@ namespace RallaZa
             this.btnNext.Text = ThreadHelper.GetResourceText("txtNext");
             this.mCurrentScreen--;
 
-            if (this.mCurrentScreen < 0)
+            if (this.mCurrentScreen < SCR_WEL)
             {
-                this.mCurrentScreen = 0;
+                this.mCurrentScreen = SCR_WEL;
                 this.btnBack.Enabled = false;
             }
             else if (this.App.Names.Count == 1 && SCR_RNG == this.mCurrentScreen)
