@@ -14,7 +14,7 @@ namespace RallaZa {
 	public partial class Connect : IDTExtensibility2, IRibbonExtensibility {
 		// Methods
 		private void AddExcelGMField(string sToParse) {
-			if (!sToParse.StartsWith("_") && !sToParse.Equals(ThreadHelper.GetResourceText("txtChooseGMField"), StringComparison.InvariantCultureIgnoreCase)) {
+			if (!sToParse.StartsWith(HEADERSTART) && !sToParse.Equals(ThreadHelper.GetResourceText("txtChooseGMField"), StringComparison.InvariantCultureIgnoreCase)) {
 				string sField = sToParse.Trim();
 				bool bUserVar = sField.StartsWith("gmUV", StringComparison.InvariantCultureIgnoreCase) || sField.StartsWith("&User_Var.", StringComparison.InvariantCultureIgnoreCase);
 				if (bUserVar && sField.StartsWith("gmUV", StringComparison.InvariantCultureIgnoreCase)) {

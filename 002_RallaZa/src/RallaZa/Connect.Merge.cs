@@ -782,7 +782,7 @@ namespace RallaZa
                         object vRange = InvokeRange(vSelection);
 
                         object vBookMarks = InvokeBookMarks(ActiveDocument);
-                        InvokeAdd(vBookMarks, new object[] { "gmInfo1", vRange });
+                        InvokeAdd(vBookMarks, new object[] { ThreadHelper.gmInfo1, vRange });
                         InvokeSetProperty(vBookMarks, "DefaultSorting", System.Convert.ToInt32(Word.WdBookmarkSortBy.wdSortByName));
                         InvokeSetProperty(vBookMarks, "ShowHidden", false);
 
@@ -831,15 +831,15 @@ namespace RallaZa
                         Word.WdGoToItem vGoToType = Word.WdGoToItem.wdGoToBookmark;
                         // The bookmark is reset to run from its start to the end of the document,
                         // so the whole trailer is covered and hidden.
-                        InvokeMethod(vSelection, "Goto", new object[] { vGoToType, missing, missing, "gmInfo1" });
+                        InvokeMethod(vSelection, "Goto", new object[] { vGoToType, missing, missing, ThreadHelper.gmInfo1 });
 
                         Word.WdMovementType vMovement = Word.WdMovementType.wdExtend;
                         InvokeMethod(vSelection, "EndKey", new object[] { wdStory, vMovement });
 
                         vRange = InvokeRange(vSelection);
-                        InvokeAdd(vBookMarks, new object[] { "gmInfo1", vRange });
+                        InvokeAdd(vBookMarks, new object[] { ThreadHelper.gmInfo1, vRange });
 
-                        object vGMBookMark = InvokeItem(vBookMarks, "gmInfo1");
+                        object vGMBookMark = InvokeItem(vBookMarks, ThreadHelper.gmInfo1);
                         object vRange2 = InvokeRange(vGMBookMark);
                         object vFont2 = InvokeGetProperty(vRange2, "Font");
                         InvokeSetProperty(vFont2, "Hidden", 1);

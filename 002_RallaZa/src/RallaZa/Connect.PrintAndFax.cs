@@ -324,7 +324,7 @@ namespace RallaZa
 									wdBookmark,
 									this.missing,
 									this.missing,
-									"gmInfo1"
+									ThreadHelper.gmInfo1
 										});
 
                 object MoveUnit = WdMovementType.wdExtend;

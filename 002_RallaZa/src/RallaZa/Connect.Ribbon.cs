@@ -893,7 +893,7 @@ namespace RallaZa
 
             // Tags that start with "_" and the "choose a field" prompt text are not fields and
             // insert nothing.
-            if (!sToParse.StartsWith("_") && !sToParse.Equals(ThreadHelper.GetResourceText("txtChooseGMField"), StringComparison.InvariantCultureIgnoreCase))
+            if (!sToParse.StartsWith(HEADERSTART) && !sToParse.Equals(ThreadHelper.GetResourceText("txtChooseGMField"), StringComparison.InvariantCultureIgnoreCase))
             {
                 string sMacro = sToParse.Trim(); // This has the "&" replaced with nothing unless in recursive call
                 bool bIsUserVariable = sMacro.StartsWith("gmUV", StringComparison.InvariantCultureIgnoreCase) || sMacro.StartsWith("&User_Var.", StringComparison.InvariantCultureIgnoreCase);

@@ -618,11 +618,11 @@ namespace RallaZa
 					// character.
 					string sPad = string.Empty.PadRight(10, ' ');
 
-					AddDropDownItem("_" + ThreadHelper.GetResourceText("txtUserDataHeader"));
+					AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtUserDataHeader"));
 					AddDropDownItem(sPad + "&UserFullName (Full User Name)");
 					AddDropDownItem(sPad + "&UserName (Short User Name)");
 
-					AddDropDownItem("_" + ThreadHelper.GetResourceText("txtContacDataHeader"));
+					AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtContacDataHeader"));
 					AddDropDownItem(sPad + "&Company (Company)");
 					AddDropDownItem(sPad + "&Contact (Contact)");
 					AddDropDownItem(sPad + "&FirstName (First Name)");
@@ -642,7 +642,7 @@ namespace RallaZa
 					AddDropDownItem(sPad + "&EmailAddress (Email Address)");
 					AddDropDownItem(sPad + "&Website (Web Site)");
 
-					AddDropDownItem("_" + ThreadHelper.GetResourceText("txtAddressHeader"));
+					AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtAddressHeader"));
 					// Multi-line address blocks and the signature bitmap are offered only in Word.
 					if (GoldMineUISystem.AppType == ApplicationType.Word)
 					{
@@ -659,7 +659,7 @@ namespace RallaZa
 					AddDropDownItem(sPad + "&Zip (Postal code)");
 					AddDropDownItem(sPad + "&Country (Country)");
 
-					AddDropDownItem("_" + ThreadHelper.GetResourceText("txtGMParamsHeader"));
+					AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtGMParamsHeader"));
 					AddDropDownItem(sPad + "&CommonDir (GoldMine Common Directory)");
 					AddDropDownItem(sPad + "&GoldDir (GoldMine Gold Directory)");
 					AddDropDownItem(sPad + "&SysDir (GoldMine System Directory");
@@ -680,7 +680,7 @@ namespace RallaZa
 						HybridDictionary dic = GoldMineUISystem.GetUserVarVariables(GoldMineUISystem.gsUserName);
 						if (dic.Count > 0)
 						{
-							this.AddDropDownItem("_" + ThreadHelper.GetResourceText("txtUserVarsHeader"));
+							this.AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtUserVarsHeader"));
 							foreach (System.Collections.DictionaryEntry de in dic)
 							{
 								// TemplateFolder and ForceFilename are left out because they are
@@ -702,7 +702,7 @@ namespace RallaZa
 					
 					if (GoldMineUISystem.FieldList.Count > 0)
 					{
-						this.AddDropDownItem("_" + ThreadHelper.GetResourceText("txtDBFieldsHeader"));
+						this.AddDropDownItem(HEADERSTART + ThreadHelper.GetResourceText("txtDBFieldsHeader"));
 						foreach (GMField gmf in GoldMineUISystem.FieldList)
 						{
 							// NOTES is never offered as a database field.

@@ -1443,7 +1443,7 @@ namespace RallaZa
                GoldMineUISystem.dInvokeSetProperty.Invoke(view, "MailMergeDataView", true);
                GoldMineUISystem.dInvokeGetProperty1.Invoke(ActiveDocument, "MailMerge");
                object objBookMarks = GoldMineUISystem.dInvokeBookMarks.Invoke(ActiveDocument);
-               object objInfo = GoldMineUISystem.dInvokeItem.Invoke(objBookMarks, "gmInfo1");
+               object objInfo = GoldMineUISystem.dInvokeItem.Invoke(objBookMarks, ThreadHelper.gmInfo1);
                if (objInfo != null)
                {
                   object objRange = GoldMineUISystem.dInvokeGetProperty1.Invoke(objInfo, "Range");
