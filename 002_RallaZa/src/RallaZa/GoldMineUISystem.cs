@@ -108,18 +108,18 @@ namespace RallaZa
       #region GoldMine_Connect_Methods
       //-------------------------------------------------------------------------------------
       //-------------------------------------------------------------------------------------
-      private static void RWMD()
+      private static void RegisterWordMergeAfterDelay()
       {
          // The one-second delay before registering runs on a separate thread so the caller is not
          // blocked.
          Thread.Sleep(1000);
          RegisterWordMergeEvent();
-      }//RWMD()
+      }//RegisterWordMergeAfterDelay()
       //-------------------------------------------------------------------------------------
       //-------------------------------------------------------------------------------------
       public static void RegisterWordMergeDelay()
       {
-         Thread t = new Thread(new ThreadStart(RWMD));
+         Thread t = new Thread(new ThreadStart(RegisterWordMergeAfterDelay));
          t.Start();
          t = null;
       }//RegisterWordMergeDelay()
@@ -516,13 +516,13 @@ namespace RallaZa
             doc.LoadXml(GoldMineUISystem.GMDataExecute(doc.OuterXml));
 
             XmlNodeList xmlNodeList = doc.SelectNodes("GMAPI/data/data");
-            foreach (XmlNode nn in xmlNodeList)
+            foreach (XmlNode node in xmlNodeList)
             {
                try
                {
                   // Duplicate keys and nodes without attributes throw on Add. They are skipped, so
                   // the first value for a key wins.
-                  hdRet.Add(nn.Attributes[0].InnerText, nn.InnerText);
+                  hdRet.Add(node.Attributes[0].InnerText, node.InnerText);
                }
                catch
                { }
@@ -590,11 +590,11 @@ namespace RallaZa
          doc.LoadXml(GoldMineUISystem.GMDataExecute(doc.OuterXml));
 
          XmlNodeList xmlNodeList = doc.SelectNodes("GMAPI/data/data");
-         foreach (XmlNode nn in xmlNodeList)
+         foreach (XmlNode node in xmlNodeList)
          {
             try
             {
-               hdRet.Add(nn.Attributes[0].InnerText, nn.InnerText);
+               hdRet.Add(node.Attributes[0].InnerText, node.InnerText);
             }
             catch { }
          }
@@ -1131,7 +1131,7 @@ namespace RallaZa
             {
                foreach (GMField gmf in FieldList)
                {
-                  XmlElement xeItme = xeGmFields.OwnerDocument.CreateElement("item");
+                  XmlElement xeItem = xeGmFields.OwnerDocument.CreateElement("item");
                   string sCaption = gmf.sDB + "->" + gmf.sName;
                   if (!String.IsNullOrEmpty(gmf.sDescription))
                   {
@@ -1139,9 +1139,9 @@ namespace RallaZa
                   }
                   // Item ids are table_name, e.g. "CONTACT1_CITY". Captions read "CONTACT1->CITY"
                   // with the description appended.
-                  xeItme.SetAttribute("id", gmf.sDB + "_" + gmf.sName);
-                  xeItme.SetAttribute("label", sCaption);
-                  xeGmFields.AppendChild(xeItme);
+                  xeItem.SetAttribute("id", gmf.sDB + "_" + gmf.sName);
+                  xeItem.SetAttribute("label", sCaption);
+                  xeGmFields.AppendChild(xeItem);
                }
 
                // An empty drop-down is not appended and null is returned. A failing append is
@@ -1220,16 +1220,16 @@ namespace RallaZa
                   FieldList.Sort(new Comparison<GMField>(CompareFields));
                   foreach (GMField gmf in FieldList)
                   {
-                     XmlElement xeItme = xeGmFields.OwnerDocument.CreateElement("item");
+                     XmlElement xeItem = xeGmFields.OwnerDocument.CreateElement("item");
                      string sCaption = gmf.sName;
 
                      if (!String.IsNullOrEmpty(gmf.sDescription))
                      {
                         sCaption += "  (" + gmf.sDescription + ")";
                      }
-                     xeItme.SetAttribute("id", gmf.sDB);
-                     xeItme.SetAttribute("label", sCaption);
-                     xeGmFields.AppendChild(xeItme);
+                     xeItem.SetAttribute("id", gmf.sDB);
+                     xeItem.SetAttribute("label", sCaption);
+                     xeGmFields.AppendChild(xeItem);
                   }
                }
                if (xeGmFields.ChildNodes.Count == 0)
@@ -1427,7 +1427,7 @@ namespace RallaZa
             // Get the data
             string sAcctNo = string.Empty;
             string sCont = string.Empty;
-            string sTitle = string.Empty;
+            string sHistRecID = string.Empty;
 
             // Any range above ThisContact counts as multiple. The contact then has to be recovered
             // from the hidden gmInfo1 bookmark in the merged document.
@@ -1435,8 +1435,8 @@ namespace RallaZa
             {
                ThreadHelper.WriteLogFileLine("InsertHistory Range is multiple, attempting to read contact and accountno from bookmarks");
 
-               object doc = GoldMineUISystem.dInvokeAppGetProperty.Invoke("ActiveWindow");
-               object view = GoldMineUISystem.dInvokeGetProperty2.Invoke(doc, "View", null);
+               object window = GoldMineUISystem.dInvokeAppGetProperty.Invoke("ActiveWindow");
+               object view = GoldMineUISystem.dInvokeGetProperty2.Invoke(window, "View", null);
                // Field codes are turned off and the mail-merge data view on, so the bookmark text
                // holds merged values rather than field codes.
                GoldMineUISystem.dInvokeSetProperty.Invoke(view, "ShowFieldCodes", false);
@@ -1521,7 +1521,7 @@ namespace RallaZa
                   sAcctNo = GoldMineUISystem.dVarRead.Invoke(ActiveDocument, "ACCNO");
                   sCont = GoldMineUISystem.dVarRead.Invoke(ActiveDocument, "CONTACT");
                }
-               sTitle = mergeData.sHistRecID;
+               sHistRecID = mergeData.sHistRecID;
             }
 
             ThreadHelper.WriteLogFileLine("InsertHistory AccountNo: " + sAcctNo);
@@ -1569,7 +1569,7 @@ namespace RallaZa
             // An existing history record is updated only when its RecID is non-empty and present
             // in CONTHIST. Otherwise a new one is written, which needs an account number, and with
             // neither, no history is written.
-            bool bRecFound = !string.IsNullOrEmpty(sTitle) && GoldMineUISystem.RecordExistsInTable("CONTHIST", sTitle);
+            bool bRecFound = !string.IsNullOrEmpty(sHistRecID) && GoldMineUISystem.RecordExistsInTable("CONTHIST", sHistRecID);
             if (bRecFound || !string.IsNullOrEmpty(sAcctNo))
             {
                XmlDocument doc = new XmlDocument();
@@ -1577,7 +1577,7 @@ namespace RallaZa
                doc.LoadXml("<GMAPI call=\"WriteHistory\"/>");
                if (bRecFound)
                {
-                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "RECID", sTitle);
+                  GoldMineUISystem.helpAddDataNode(doc.DocumentElement, "RECID", sHistRecID);
                }
                if (!string.IsNullOrEmpty(sAcctNo))
                {
@@ -1597,15 +1597,15 @@ namespace RallaZa
                   sRef = mergeData.sGMFile.Substring(mergeData.sGMFile.LastIndexOf("/") + 1);
                }
 
-               string sNotes = string.Empty;
+               string sTitle = string.Empty;
                // A non-empty TITLE in the merge dictionary replaces the file name as the
                // reference. The recipient is then appended in parentheses, e.g. "Quote(J Smith)".
                if (dict.Contains("TITLE"))
                {
-                  sNotes = dict["TITLE"].ToString();
-                  if (sNotes != string.Empty)
+                  sTitle = dict["TITLE"].ToString();
+                  if (sTitle != string.Empty)
                   {
-                     sRef = sNotes;
+                     sRef = sTitle;
                   }
                }
                if (!string.IsNullOrEmpty(sCont))
@@ -1754,11 +1754,11 @@ namespace RallaZa
                         // With no stored user, a wait dialog holds until login. The extra five
                         // seconds give the system time to accept API calls before the merge
                         // listener is registered.
-                        frmWaitingToLogIn thdl = new RallaZa.frmWaitingToLogIn();
-                        thdl.isWord = GoldMineUISystem.AppType == ApplicationType.Word;
-                        thdl.showMessage = false;
-                        thdl.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
-                        thdl = null;
+                        frmWaitingToLogIn frmWait = new RallaZa.frmWaitingToLogIn();
+                        frmWait.isWord = GoldMineUISystem.AppType == ApplicationType.Word;
+                        frmWait.showMessage = false;
+                        frmWait.ShowDialog(new Win32Window(Process.GetCurrentProcess().MainWindowHandle));
+                        frmWait = null;
                         Thread.Sleep(5000);
                         GoldMineUISystem.RegisterWordMergeEvent();
                         if (GoldMineUISystem.AppType == ApplicationType.Word)
