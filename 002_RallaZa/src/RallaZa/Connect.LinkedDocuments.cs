@@ -349,11 +349,11 @@ namespace RallaZa
                 object oRange = InvokeRange(oSelection);
                 object oFields = InvokeFields(oRange);
 
-                int Fields = InvokeCount(oFields);
+                int iFields = InvokeCount(oFields);
 
                 // Unlink the actual field, from the last one down: unlinking takes a field out of
                 // the collection, which would shift the ones after it.
-                for (int j = Fields; j >= 1; j--)
+                for (int j = iFields; j >= 1; j--)
                 {
                     object oField = InvokeItem(oFields, j);
                     if (oField != null)
@@ -592,18 +592,18 @@ namespace RallaZa
 				try
 				{
 					// COM-Dynamic Excel Fix
-					object oDocuments = ActiveWorkBook.CustomDocumentProperties;
-					int iDocuments = InvokeCount(oDocuments);
+					object oProps = ActiveWorkBook.CustomDocumentProperties;
+					int iProps = InvokeCount(oProps);
 
-					for (int i = 1; i <= iDocuments; i++)
+					for (int i = 1; i <= iProps; i++)
 					{
-						object oDoc = InvokeItem(oDocuments, i);
-						if (oDoc != null)
+						object oProp = InvokeItem(oProps, i);
+						if (oProp != null)
 						{
-							object oProductCode = GetBaseOfficeObject(InvokeGetProperty(oDoc, "Name"));
-							if (oProductCode != null && oProductCode.ToString().Equals(sVarName, StringComparison.InvariantCultureIgnoreCase))
+							object oName = GetBaseOfficeObject(InvokeGetProperty(oProp, "Name"));
+							if (oName != null && oName.ToString().Equals(sVarName, StringComparison.InvariantCultureIgnoreCase))
 							{
-								object oResult = GetBaseOfficeObject(InvokeGetProperty(oDoc, "Value"));
+								object oResult = GetBaseOfficeObject(InvokeGetProperty(oProp, "Value"));
 								if (oResult != null)
 								{
 									sRetVal = oResult.ToString();
@@ -648,21 +648,21 @@ namespace RallaZa
 				try
 				{
 					// COM-Dynamic Excel Fix
-					object oDocuments = ActiveWorkBook.CustomDocumentProperties;
-					int iDocuments = InvokeCount(oDocuments);
+					object oProps = ActiveWorkBook.CustomDocumentProperties;
+					int iProps = InvokeCount(oProps);
 
-					for (int i = 1; i <= iDocuments; i++)
+					for (int i = 1; i <= iProps; i++)
 					{
-						object oDoc = InvokeItem(oDocuments, i);
-						if (oDoc != null)
+						object oProp = InvokeItem(oProps, i);
+						if (oProp != null)
 						{
-							object oProductCode = GetBaseOfficeObject(InvokeGetProperty(oDoc, "Name"));
-							if (oProductCode != null)
+							object oName = GetBaseOfficeObject(InvokeGetProperty(oProp, "Name"));
+							if (oName != null)
 							{
-								string X = oProductCode.ToString();
-								if (X.Equals(sVarName, StringComparison.InvariantCultureIgnoreCase))
+								string sName = oName.ToString();
+								if (sName.Equals(sVarName, StringComparison.InvariantCultureIgnoreCase))
 								{
-									InvokeMethod(oDoc, "Delete", null);
+									InvokeMethod(oProp, "Delete", null);
 									break;
 								}
 							}
