@@ -719,8 +719,8 @@ namespace RallaZa
 
                         if (bSaveAs)
                         {
-                            object oOb = InvokeAppGetProperty("Dialogs");
-                            object oDialog = InvokeItem(oOb, Convert.ToInt32(Word.WdWordDialog.wdDialogFileSaveAs));
+                            object oDialogs = InvokeAppGetProperty("Dialogs");
+                            object oDialog = InvokeItem(oDialogs, Convert.ToInt32(Word.WdWordDialog.wdDialogFileSaveAs));
                             object oRes = GetBaseOfficeObject(InvokeMethod(oDialog, "Display", new object[] { Missing.Value }));
                             // Display returns -1 only when the user confirms. Any other result
                             // counts as cancelled, which suppresses the linking and the final
@@ -753,7 +753,7 @@ namespace RallaZa
                                 if (bSavePropPrompt && sFlGotOptions != "1") //GetOptions has it's own show summary prompt. Don't show another one if GetOptions was shown),
                                 {
                                     //After save, set document's summary properties
-                                    object oProperties = InvokeItem(oOb, Convert.ToInt32(Word.WdWordDialog.wdDialogFileSummaryInfo));
+                                    object oProperties = InvokeItem(oDialogs, Convert.ToInt32(Word.WdWordDialog.wdDialogFileSummaryInfo));
                                     InvokeMethod(oProperties, "Show", new object[] { Missing.Value });
                                 }
                                 VarDel(ActiveDocument, "GotOptions");

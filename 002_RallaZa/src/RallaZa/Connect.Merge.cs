@@ -281,8 +281,8 @@ namespace RallaZa
             // the fields are converted.
             if (iCount > 0)
             {
-                object app = InvokeAppGetProperty("ActiveWindow");
-                object view = InvokeGetProperty(app, "View");
+                object window = InvokeAppGetProperty("ActiveWindow");
+                object view = InvokeGetProperty(window, "View");
                 InvokeSetProperty(view, "ShowFieldCodes", true);
                 InvokeSetProperty(view, "ShowFieldCodes", false);
             }
@@ -631,8 +631,8 @@ namespace RallaZa
                 string sFormNo = VarRead(ActiveDocument, "FormNo");
                 if (!string.IsNullOrEmpty(sFormNo))
                 {
-                    object app = InvokeAppGetProperty("ActiveWindow");
-                    string sCaptionText = Convert.ToString(GetBaseOfficeObject(InvokeGetProperty(app, "Caption")));
+                    object window = InvokeAppGetProperty("ActiveWindow");
+                    string sCaptionText = Convert.ToString(GetBaseOfficeObject(InvokeGetProperty(window, "Caption")));
 
                     string sPath = ThreadHelper.FixPath(System.IO.Path.GetTempPath());
 
@@ -704,8 +704,8 @@ namespace RallaZa
                             }
 
                             // PRELIM SET UP...
-                            app = InvokeAppGetProperty("ActiveWindow");
-                            object view = InvokeGetProperty(app, "View");
+                            window = InvokeAppGetProperty("ActiveWindow");
+                            object view = InvokeGetProperty(window, "View");
                             InvokeSetProperty(view, "ShowFieldCodes", false);
                             InvokeSetProperty(view, "MailMergeDataView", true);
 
@@ -844,8 +844,8 @@ namespace RallaZa
                         object vFont2 = InvokeGetProperty(vRange2, "Font");
                         InvokeSetProperty(vFont2, "Hidden", 1);
                     }
-                    object app = InvokeAppGetProperty("ActiveWindow");
-                    object view = InvokeGetProperty(app, "View");
+                    object window = InvokeAppGetProperty("ActiveWindow");
+                    object view = InvokeGetProperty(window, "View");
                     InvokeSetProperty(view, "ShowFieldCodes", false);
                     InvokeSetProperty(view, "ShowHiddenText", false);
                     bRet = true;
