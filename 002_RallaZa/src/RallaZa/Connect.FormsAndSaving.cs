@@ -578,12 +578,12 @@ namespace RallaZa
                 // is not found, IndexOf gives -1 and the result is 13, which the > 14 test
                 // rejects. The field name runs up to the character before the first backslash, or
                 // to the end of a code without one, and is upper-cased.
-                int nLetters = sFieldCode.IndexOf("GOLDMINE DATA", StringComparison.InvariantCultureIgnoreCase) + 14;
-                if (nLetters > 14)
+                int nStartFieldName = sFieldCode.IndexOf("GOLDMINE DATA", StringComparison.InvariantCultureIgnoreCase) + 14;
+                if (nStartFieldName > 14)
                 {
                     int nendFieldName = sFieldCode.IndexOf("\\", StringComparison.InvariantCultureIgnoreCase) - 1;
                     if (nendFieldName < 0) nendFieldName = sFieldCode.TrimEnd().Length;
-                    string sFieldName = sFieldCode.ToUpper().Substring(nLetters, nendFieldName - nLetters);
+                    string sFieldName = sFieldCode.ToUpper().Substring(nStartFieldName, nendFieldName - nStartFieldName);
                     GoldMineUISystem.FormAddFields(sFormNo, sFieldName);
                 }
             }

@@ -92,14 +92,14 @@ namespace RallaZa
                                 else
                                 {
                                     bool bFound = false;
-                                    foreach (GMField feild in GoldMineUISystem.FieldList)
+                                    foreach (GMField field in GoldMineUISystem.FieldList)
                                     {
-                                        if (feild.sName.Equals(colName,StringComparison.InvariantCultureIgnoreCase))
+                                        if (field.sName.Equals(colName,StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             // A string column that the field list marks as a date
                                             // becomes DATETIME, and its name is kept so its values
                                             // can be converted when the rows are copied.
-                                            if (feild.sType == "D")
+                                            if (field.sType == "D")
                                             {
                                                 lstDateFields.Add(colName);
                                                 sSQL += "DATETIME ";

@@ -80,9 +80,9 @@ namespace RallaZa
                     fieldNames = fieldNames.Replace(";;", ";");
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ThreadHelper.LogException(exception1);
+                ThreadHelper.LogException(ex);
             }
             ThreadHelper.WriteLogFileLine("FieldsToAddToDataSource exit  - " + fieldNames);
             return fieldNames;
@@ -124,9 +124,9 @@ namespace RallaZa
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ThreadHelper.LogException(exception1);
+                ThreadHelper.LogException(ex);
             }
             return returnValue;
         }
@@ -378,8 +378,8 @@ namespace RallaZa
         private void SendViaFax(Document ActiveDocument, ref MergeData mergeData)
         {
             // Boxing to object routes the call to the late-bound overload instead of this one.
-            object obj2 = ActiveDocument;
-            this.SendViaFax(obj2, ref mergeData);
+            object document = ActiveDocument;
+            this.SendViaFax(document, ref mergeData);
         }
 
         /// <summary>

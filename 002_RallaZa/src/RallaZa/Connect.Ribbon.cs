@@ -507,20 +507,20 @@ namespace RallaZa
             // With GoldMine not running dictVars stays empty and the placeholder button is shown.
             if (dictVars.Count > 0)
             {
-                foreach (System.Collections.DictionaryEntry var in dictVars)
+                foreach (System.Collections.DictionaryEntry de in dictVars)
                 {
                     try
                     {
                         // TemplateFolder and ForceFilename are internal settings and are kept out
                         // of the menu.
-                        if (!var.Key.ToString().Equals("TemplateFolder", StringComparison.InvariantCultureIgnoreCase)
-                            && !var.Key.ToString().Equals("ForceFilename", StringComparison.InvariantCultureIgnoreCase))
+                        if (!de.Key.ToString().Equals("TemplateFolder", StringComparison.InvariantCultureIgnoreCase)
+                            && !de.Key.ToString().Equals("ForceFilename", StringComparison.InvariantCultureIgnoreCase))
                         {
-                            string sID = "gmUV" + var.Key.ToString();
-                            string sTag = "&User_Var." + var.Key.ToString();
+                            string sID = "gmUV" + de.Key.ToString();
+                            string sTag = "&User_Var." + de.Key.ToString();
                             // The extra "&" escapes the one in the tag, so the label shows a
                             // literal ampersand and not an access key.
-                            string sLabel = "&" + sTag + "  (" + var.Value.ToString() + ")";
+                            string sLabel = "&" + sTag + "  (" + de.Value.ToString() + ")";
 
                             addFieldButton(el, sID, sTag, sLabel, "addGMDBField");
                         }

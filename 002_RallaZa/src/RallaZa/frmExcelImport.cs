@@ -441,14 +441,14 @@ namespace RallaZa
                 if (!this.ActiveWorkbook.FullName.EndsWith(".xls", StringComparison.InvariantCultureIgnoreCase) &&
                     !this.ActiveWorkbook.FullName.EndsWith(".xlsx", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    frmYesNoWithDontAsk ynme = new frmYesNoWithDontAsk();
-                    ynme.btnNo.Text = ThreadHelper.GetResourceText("txtCancel");
-                    ynme.btnYes.Text = ThreadHelper.GetResourceText("txtSave");
-                    ynme.Text = ThreadHelper.GetResourceText("txtInvalidFileType");
-                    ynme.lblMessage.Text = ThreadHelper.GetResourceText("txtSaveAsExcelFormat");
-                    ynme.chkDontAsk.Visible = false;
+                    frmYesNoWithDontAsk frmAsk = new frmYesNoWithDontAsk();
+                    frmAsk.btnNo.Text = ThreadHelper.GetResourceText("txtCancel");
+                    frmAsk.btnYes.Text = ThreadHelper.GetResourceText("txtSave");
+                    frmAsk.Text = ThreadHelper.GetResourceText("txtInvalidFileType");
+                    frmAsk.lblMessage.Text = ThreadHelper.GetResourceText("txtSaveAsExcelFormat");
+                    frmAsk.chkDontAsk.Visible = false;
 
-                    if (DialogResult.No == ynme.ShowDialog(this))
+                    if (DialogResult.No == frmAsk.ShowDialog(this))
                     {
                         // Declining the save ends the whole wizard, not just this step.
                         this.Close();
