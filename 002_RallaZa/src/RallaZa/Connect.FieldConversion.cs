@@ -322,39 +322,39 @@ namespace RallaZa
                                     }
                                     else if (sMacro.IndexOf("&") != -1)
                                     {
-                                        string sAmsac = sMacro.Substring(sMacro.IndexOf("&"));
-                                        while (sAmsac.IndexOfAny(new char[] { ']', ')', '}', ',', ' ', '@', '\\', '/', '"' }) != -1)
+                                        string sAmpMacro = sMacro.Substring(sMacro.IndexOf("&"));
+                                        while (sAmpMacro.IndexOfAny(new char[] { ']', ')', '}', ',', ' ', '@', '\\', '/', '"' }) != -1)
                                         {
-                                            sAmsac = sAmsac.Remove(sAmsac.Length - 1);
+                                            sAmpMacro = sAmpMacro.Remove(sAmpMacro.Length - 1);
                                         }
 
                                         string sText = string.Empty;
                                         // The lookup key drops the leading "&". Example: "&City"
                                         // is looked up as "CITY".
-                                        if (dictFields.Contains(sAmsac.ToUpper().Substring(1)))
+                                        if (dictFields.Contains(sAmpMacro.ToUpper().Substring(1)))
                                         {
                                             if (bIsContact1)
                                             {
                                                 // "&ADDRESS1" keeps its trailing digit because
                                                 // ADDRESS1 is itself a field name; other names lose
                                                 // the "1" to match the additional-contact keys.
-                                                if (sAmsac.EndsWith("1") && !sAmsac.Equals("&ADDRESS1", StringComparison.InvariantCultureIgnoreCase))
+                                                if (sAmpMacro.EndsWith("1") && !sAmpMacro.Equals("&ADDRESS1", StringComparison.InvariantCultureIgnoreCase))
                                                 {
-                                                    sAmsac = sAmsac.Substring(0, sAmsac.Length - 1);
+                                                    sAmpMacro = sAmpMacro.Substring(0, sAmpMacro.Length - 1);
                                                 }
 
-                                                if (dictCSFields.Contains(sAmsac.ToUpper().Substring(1)))
+                                                if (dictCSFields.Contains(sAmpMacro.ToUpper().Substring(1)))
                                                 {
-                                                    sText = dictCSFields[sAmsac.ToUpper().Substring(1)].ToString();
+                                                    sText = dictCSFields[sAmpMacro.ToUpper().Substring(1)].ToString();
                                                 }
                                             }
                                             else
                                             {
-                                                sText = dictFields[sAmsac.ToUpper().Substring(1)].ToString();
+                                                sText = dictFields[sAmpMacro.ToUpper().Substring(1)].ToString();
                                             }
                                             found = true;
                                         }
-                                        else if (sAmsac.Equals("&EmailAddress", StringComparison.InvariantCultureIgnoreCase))
+                                        else if (sAmpMacro.Equals("&EmailAddress", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             if (hDict.Contains("EMAIL"))
                                             {
@@ -362,7 +362,7 @@ namespace RallaZa
                                             }
                                             found = true;
                                         }
-                                        else if (sAmsac.Equals("&FirstName", StringComparison.InvariantCultureIgnoreCase) || (bIsContact1 && sAmsac.Equals("&Dear", StringComparison.InvariantCultureIgnoreCase)))
+                                        else if (sAmpMacro.Equals("&FirstName", StringComparison.InvariantCultureIgnoreCase) || (bIsContact1 && sAmpMacro.Equals("&Dear", StringComparison.InvariantCultureIgnoreCase)))
                                         {
                                             // The first word of the contact name, up to the first
                                             // space, is used as the first name; a name without
@@ -378,7 +378,7 @@ namespace RallaZa
                                             sText = sNewInfo;
                                             found = true;
                                         }
-                                        else if (sAmsac.Equals("&LastName", StringComparison.InvariantCultureIgnoreCase))
+                                        else if (sAmpMacro.Equals("&LastName", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             string sName = hDict["CONTACT"].ToString();
                                             string sNewInfo = sName;
@@ -393,7 +393,7 @@ namespace RallaZa
                                             sText = sNewInfo;
                                             found = true;
                                         }
-                                        else if (sAmsac.Equals("&LastFirstName", StringComparison.InvariantCultureIgnoreCase))
+                                        else if (sAmpMacro.Equals("&LastFirstName", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             string sName = hDict["CONTACT"].ToString();
                                             string sNewInfo = sName;
@@ -413,19 +413,19 @@ namespace RallaZa
                                             sText = sNewInfo;
                                             found = true;
                                         }
-                                        else if (sAmsac.Equals("&Signature", StringComparison.InvariantCultureIgnoreCase))
+                                        else if (sAmpMacro.Equals("&Signature", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             // The signature is written into the document by
                                             // UpdateSig; sText stays empty, so the field is
                                             // replaced with empty text and found stays false.
                                             UpdateSig(ActiveDocument);
                                         }
-                                        else if(sAmsac.IndexOf("Address", StringComparison.InvariantCultureIgnoreCase) != -1 ||
-                                            sAmsac.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase))
+                                        else if(sAmpMacro.IndexOf("Address", StringComparison.InvariantCultureIgnoreCase) != -1 ||
+                                            sAmpMacro.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             string sNewInfo = string.Empty;
 
-                                            if (sAmsac.IndexOf("NAME", StringComparison.InvariantCultureIgnoreCase) != -1)
+                                            if (sAmpMacro.IndexOf("NAME", StringComparison.InvariantCultureIgnoreCase) != -1)
                                             {
                                                 string sContact = hDict["CONTACT"].ToString();
                                                 // The company name always comes from the primary
@@ -441,7 +441,7 @@ namespace RallaZa
                                                     sNewInfo += sCompany + "\n";
                                                 }
 
-                                                if (sAmsac.IndexOf("TITLE", StringComparison.InvariantCultureIgnoreCase) != -1)
+                                                if (sAmpMacro.IndexOf("TITLE", StringComparison.InvariantCultureIgnoreCase) != -1)
                                                 {
                                                     string sTitle = hDict["TITLE"].ToString().Trim();
                                                     if (!string.IsNullOrEmpty(sTitle))
@@ -453,7 +453,7 @@ namespace RallaZa
 
                                             // &CityStateZip skips the street lines; &Address skips
                                             // the city block below; other address macros get both.
-                                            if (!sAmsac.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase))
+                                            if (!sAmpMacro.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 string sAddress1 = hDict["ADDRESS1"].ToString();
                                                 string sAddress2 = hDict["ADDRESS2"].ToString();
@@ -475,7 +475,7 @@ namespace RallaZa
                                                 }
                                             }
 
-                                            if (!sAmsac.Equals("&Address", StringComparison.InvariantCultureIgnoreCase))
+                                            if (!sAmpMacro.Equals("&Address", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 string sCity = hDict["CITY"].ToString();
                                                 string sState = hDict["STATE"].ToString();
@@ -502,7 +502,7 @@ namespace RallaZa
                                                     sNewInfo += sZip + "\n";
                                                 }
 
-                                                if (!sAmsac.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase) &&
+                                                if (!sAmpMacro.Equals("&CityStateZip", StringComparison.InvariantCultureIgnoreCase) &&
                                                     !string.IsNullOrEmpty(sCountry))
                                                 {
                                                     sNewInfo += sCountry;
@@ -522,7 +522,7 @@ namespace RallaZa
                                         }
                                         else
                                         {
-                                            sValue = GoldMineUISystem.GetMacro(sAmsac);
+                                            sValue = GoldMineUISystem.GetMacro(sAmpMacro);
 
                                             if (!string.IsNullOrEmpty(sValue))
                                             {
@@ -531,11 +531,11 @@ namespace RallaZa
                                             }
                                         }
 
-                                        string extra = sNewFieldText.Replace(sAmsac, string.Empty);
+                                        string extra = sNewFieldText.Replace(sAmpMacro, string.Empty);
                                         if (!string.IsNullOrEmpty(extra) && isDbaseXpression(extra))
                                         {
                                             string sPrev = sText;
-                                            string eval = sNewFieldText.Replace(sAmsac, "\"" + sText + "\"");
+                                            string eval = sNewFieldText.Replace(sAmpMacro, "\"" + sText + "\"");
 
                                             sText = GoldMineUISystem.GetMacro(eval);
                                             // A case-insensitive match keeps the original casing
@@ -547,7 +547,7 @@ namespace RallaZa
                                         {
                                             // Plain values may still be 8-digit or parseable dates
                                             // and get reformatted, even for non-date fields.
-                                            sText = DetermineIfDateAndFormat(sText, sAmsac, sAmsac);
+                                            sText = DetermineIfDateAndFormat(sText, sAmpMacro, sAmpMacro);
                                         }
 
                                         SetTextOnPage(sText);
