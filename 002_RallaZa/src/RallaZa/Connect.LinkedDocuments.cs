@@ -224,7 +224,7 @@ namespace RallaZa
 								// is used when the dictionary is null or lacks the key, and a key
 								// stored with a null value leaves the field empty. Any failure
 								// also leaves it empty.
-								if (dictContact == null || dictContact == null || !dictContact.Contains("ACCOUNTNO"))
+								if (dictContact == null || !dictContact.Contains("ACCOUNTNO"))
 								{
 									AccountNo = GoldMineUISystem.GetMacro("Contact1->AccountNo");
 								}
@@ -240,7 +240,7 @@ namespace RallaZa
 
 							try
 							{
-								if (dictContact == null || dictContact == null || !dictContact.Contains("FAX"))
+								if (dictContact == null || !dictContact.Contains("FAX"))
 								{
 									FaxNo = GoldMineUISystem.GetMacro(Properties.Settings.Default.FaxNumberMacro);
 								}
@@ -255,7 +255,7 @@ namespace RallaZa
 							}
 							try
 							{
-								if (dictContact == null || dictContact == null || !dictContact.Contains("CONTACT"))
+								if (dictContact == null || !dictContact.Contains("CONTACT"))
 								{
 									Contact = GoldMineUISystem.GetMacro("&Contact");
 								}
@@ -270,7 +270,7 @@ namespace RallaZa
 							}
 							try
 							{
-								if (dictContact == null || dictContact == null || !dictContact.Contains("COMPANY"))
+								if (dictContact == null || !dictContact.Contains("COMPANY"))
 								{
 									Company = GoldMineUISystem.GetMacro("&Company");
 								}
